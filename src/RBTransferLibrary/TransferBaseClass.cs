@@ -6,9 +6,6 @@ using System.Windows.Forms;
 using System.Data;
 using System.IO;
 using Delimon.Win32.IO;
-using Xceed.Zip;
-using Xceed.Compression;
-using Xceed.FileSystem;
 
 namespace VelreVel
 {

@@ -1,11 +1,7 @@
 using System;
 using System.IO;
 using Dart.PowerTCP.Ftp;
-using Interop.DESBytes;
 using RBSysLibNet82;
-using Xceed.Zip;
-using Xceed.FileSystem;
-using Xceed.Compression;
 using System.Data.OleDb;
 using System.Data.SqlClient;
 using System.Diagnostics;

@@ -7,11 +7,7 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
 using VelreVel;
-using RBCommon;
-using Xceed.Zip;
-using Xceed.Compression;
 using System.Threading;
-using Xceed.FileSystem;
 
 namespace VelreVel
 {
@@ -739,5 +735,35 @@ namespace VelreVel
             }
         }
         #endregion
+
+        /*
+         * Starts the transfer on a background thread.
+         */
+        public void StartTransferThread()
+        {
+            try
+            {
+                ST_TransferStatus = "Running";
+
+                SR_TransferThread = new Thread(() => { StartTransfer(); });
+                SR_TransferThread.IsBackground = true;
+                SR_TransferThread.Start();
+            }
+            catch (Exception ex)
+            {
+                WriteLogFile("Excp(StartTransferThread()). Ex -- " + ex.Message.ToString(), 0, 1);
+            }
+        }
+
+        private void IncrementSplitFilesTransferred()
+        {
+            try 
+            {
+                FTPBytesTransferred += FTPBytesTransferred;
+            }
+            catch (Exception)
+            {
+            }
+        }
     }
 }

@@ -6,9 +6,6 @@ using System.Linq;
 using System.IO;
 using System.Security.Cryptography;
 using Dart.PowerTCP.Ftp;
-using Xceed.Zip;
-using Xceed.FileSystem;
-using Xceed.Compression;
 using System.Data.SqlClient;
 namespace VelreVel
 {
@@ -61,6 +58,7 @@ namespace VelreVel
                                         SqlCommand sqlComm = new SqlCommand("Catalog_Insert_SP", transCn);
                                         sqlComm.CommandType = CommandType.StoredProcedure;
                                         sqlComm.CommandTimeout = intCommandTimeOut;
+                                        CatalogIDParam = new SqlParameter();
                                         CatalogIDParam.ParameterName = "@ID";
                                         CatalogIDParam.Size = 8;
                                         CatalogIDParam.Direction = ParameterDirection.Output;

@@ -3,12 +3,8 @@ namespace VelreVel
 	using System;
 	using System.Runtime.InteropServices;
 	using System.Security.Cryptography;
-	using RBPluginLibrary;
 	using System.IO;
 	using System.Text;
-	using zip = Xceed.Zip;
-	using compression = Xceed.Compression;
-	using IO = Delimon.Win32.IO;
 	using System.Runtime.InteropServices.ComTypes;
 	using Dart.PowerTCP.Ftp;
 

@@ -5,19 +5,10 @@ using System.Windows.Forms;
 using System.IO;
 using System.Threading;
 using System.Linq;
-using IDS;
 
 using Dart.PowerTCP.Ftp;
 using System.Diagnostics;
-using Xceed.FileSystem;
-using Xceed.Zip;
-using Xceed.Compression;
 
-using Dart.PowerTCP.Sockets;
-using bcLicense;
-using bcBase.PlugInModule.Interface;
-using Interop.DESBytes;
-using diCrSys;
 
 namespace VelreVel
 {

@@ -5,12 +5,7 @@ using Dart.PowerTCP.Ftp;
 using System.Net.Configuration;
 using System.Windows.Forms;
 using System.Security.Cryptography;
-using Xceed.Compression;
-using Xceed.Zip;
-using Xceed.FileSystem;
 using System.Threading;
-using rbTransferPlugins;
-using RBSysLibNet;
 namespace VelreVel
 {
     public partial class TransferLibrary
@@ -87,7 +82,7 @@ namespace VelreVel
                 this.sAccount = this.AccountGroup;
                 this.ST_AttemptWindow = System.DateTime.Now.ToString();
                 this.ST_ServerStatus = "Connecting to server...";
-                bChk = RW_ConnectToServer(serverURL, Convert.ToInt32(ServerPort), ref bValidConn);
+                bChk = ConnectToServer(serverURL, Convert.ToInt32(ServerPort), ref bValidConn);
                 if (bChk)
                 {
                     if (strNpLog == "True" || strNpLog == "Trans")
@@ -254,7 +249,7 @@ namespace VelreVel
                                 System.Threading.Thread.Sleep(500);
                             }
                         }
-                        bChk = RW_ConnectToServer(strURL, Convert.ToInt32(strFTPPort), ref bValidConn);
+                        bChk = ConnectToServer(strURL, Convert.ToInt32(strFTPPort), ref bValidConn);
                         WriteLogFile("RW_ConnectFTP() --> Connected to server, Result : " + bChk.ToString(), 2, 1);
                         WriteLogFile("RW_ConnectFTP() --> Connected to server, Result : " + bChk.ToString(), 2, 0);
                         if (!bChk)

@@ -4,28 +4,16 @@ using System.IO;
 using System.Timers;
 using Delimon.Win32.IO;
 using System.Security.Cryptography;
-using CloudB;
 
-using Xceed.Compression;
-using Xceed.FileSystem;
-using Xceed.Zip;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.ServiceProcess;
 using System.Xml.XPath;
 using System.Windows;
-using DESBYTESLib;
-using diCrAPILib;
 using Dart.PowerTCP.Ftp;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using System.Deployment.Application;
-using VaultLib;
-using LibRstdll;
-using BMDFFSLib;
 using System.Data.SqlClient;
-using Microsoft.SqlServer.Smo;
-using Microsoft.SqlServer.Management.Common;
 using System.Security.Principal;
 using System.Security;
 
