@@ -527,7 +527,7 @@ namespace VelreVel
                             }
                             else
                             {
-                                if (leItem.Type == EntryType.File)
+                                if (leItem.Type == EntryType.Directory)
                                 {
 
                                     FTPListing1 = DoFTPListing(AppendFS(sFTPDirectory, leItem.Name) + "backup!mdf*." + leItem.Name);
