@@ -945,7 +945,7 @@ namespace VelreVel
                                                             try
                                                             {
                                                                 lngServerFilecount += 1;
-                                                                strCRUD = "UPDATE [Split] SET GoogleDriveFileID = '" + GoogleDriveFileID.Replace("'", "''") + "',OneDriveFileID='" + OneDriveFileID.Replace("'", "''") + "', [Status] = 3 WHERE [StoreName] = '" + dtSplit.Rows[J]["SplitName"].ToString().Replace("'", "''") + "'";
+                                                                strCRUD = "UPDATE [Split] SET GoogleDriveFileID = '" + GoogleDriveFileID.Replace("'", "''") + "',OneDriveFileID='" + OneDriveFileID.Replace("'", "''") + "', [Status] = 3 WHERE [StoreName] = '" + dtSplit.Rows[J]["StoreName"].ToString().Replace("'", "''") + "'";
                                                                 dtSplit.Rows[J]["GoogleDriveFileID"] = GoogleDriveFileID;
                                                                 dtSplit.Rows[J]["OneDriveFileID"] = OneDriveFileID;
                                                                 Docrudoperation(zTempConnString, strCRUD);
