@@ -8,83 +8,83 @@ using Xunit;
 
 namespace VelreVel.Tests
 {
-    public class SessionTests
+    // The caller's part: the temporary and catalogue databases, the registry, prepared files and their rows.
+    internal sealed class Session
     {
-        // The caller's part: the temporary and catalogue databases, the registry, prepared files and their rows.
-        sealed class Session
+        public readonly string Dir = TestHelpers.NewDir(), TempDb, CatalogDb, RegistryDb;
+        public readonly TransferLibrary Lib;
+
+        public Session(VaultServer vault, bool sql)
         {
-            public readonly string Dir = TestHelpers.NewDir(), TempDb, CatalogDb, RegistryDb;
-            public readonly TransferLibrary Lib;
-
-            public Session(VaultServer vault, bool sql)
+            Lib = TestHelpers.NewLibrary(vault, Dir);
+            Lib.SetID = 3;
+            Lib.SR_TemPath = Path.Combine(Dir, "cache");
+            Lib.isPrepCompleted = true;
+            Lib.ST_VerifyFileinServer = true;
+            Lib.FTPFileRetry = 1;
+            File.WriteAllText(Path.Combine(Dir, "%session$info.ini"), "[Session]\r\n");
+            if (sql)
             {
-                Lib = TestHelpers.NewLibrary(vault, Dir);
-                Lib.SetID = 3;
-                Lib.SR_TemPath = Path.Combine(Dir, "cache");
-                Lib.isPrepCompleted = true;
-                Lib.ST_VerifyFileinServer = true;
-                Lib.FTPFileRetry = 1;
-                File.WriteAllText(Path.Combine(Dir, "%session$info.ini"), "[Session]\r\n");
-                if (sql)
-                {
-                    Lib.DBType = 1;
-                    Lib.IsSQLTempDatabase = true;
-                    Lib.SQLServerName = Dir;
-                    Lib.SQLUserName = "sa";
-                    Lib.SQLPassword = "pw";
-                    Lib.SqlTempDatabaseName = "RBTEMP";
-                    Lib.SqlTempTableName = "SqlTempCatalog";
-                    TempDb = TestHelpers.CreateDb(SqliteStandIn.SqlServerFile(Dir, "RBTEMP"));
-                    CatalogDb = RegistryDb = TestHelpers.CreateDb(SqliteStandIn.SqlServerFile(Dir, "RBBACKUP"));
-                    SqliteStandIn.Execute(RegistryDb, "INSERT INTO [BTemp] ([DBName], [TableName], [Status]) VALUES ('RBTEMP', 'SqlTempCatalog', 1)");
-                }
-                else
-                {
-                    Lib.SR_TempDBLocation = Dir;
-                    Lib.SR_TempDBName = "Temp.mdb";
-                    Lib.MDBName = "RBCatalog.mdb";
-                    Lib.ST_DBTempConnString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + Dir + "\\DBTemp.mdb";
-                    TempDb = TestHelpers.CreateDb(Path.Combine(Dir, "Temp.mdb"));
-                    CatalogDb = TestHelpers.CreateDb(Path.Combine(Dir, "RBCatalog.mdb"));
-                    RegistryDb = TestHelpers.CreateDb(Path.Combine(Dir, "DBTemp.mdb"));
-                    SqliteStandIn.Execute(RegistryDb, "INSERT INTO [DBNames] VALUES ('Temp.mdb', '1')");
-                }
+                Lib.DBType = 1;
+                Lib.IsSQLTempDatabase = true;
+                Lib.SQLServerName = Dir;
+                Lib.SQLUserName = "sa";
+                Lib.SQLPassword = "pw";
+                Lib.SqlTempDatabaseName = "RBTEMP";
+                Lib.SqlTempTableName = "SqlTempCatalog";
+                TempDb = TestHelpers.CreateDb(SqliteStandIn.SqlServerFile(Dir, "RBTEMP"));
+                CatalogDb = RegistryDb = TestHelpers.CreateDb(SqliteStandIn.SqlServerFile(Dir, "RBBACKUP"));
+                SqliteStandIn.Execute(RegistryDb, "INSERT INTO [BTemp] ([DBName], [TableName], [Status]) VALUES ('RBTEMP', 'SqlTempCatalog', 1)");
             }
-
-            public string TempTable { get { return Lib.IsSQLTempDatabase ? "SqlTempCatalog" : "Catalog_Temp"; } }
-
-            // A prepared file under SR_TemPath\<SubFolder>\<StoreName> and its temp row.
-            public void AddFile(string sub, string store, string content, string stage = "2")
+            else
             {
-                string file = Path.Combine(Lib.SR_TemPath, sub, store);
-                Directory.CreateDirectory(Path.GetDirectoryName(file));
-                File.WriteAllText(file, content);
-                SqliteStandIn.Execute(TempDb, "INSERT INTO [" + TempTable + "] ([SetNameID], [DateStamp], [Extension], [File], [Filename], [StoreName], [SubFolder], [OrigSize], [PrepSize], [ProcessStage], [Attributes], [ModifiedDate]"
-                    + (Lib.IsSQLTempDatabase ? ", [IsScan], [IsPrep]" : "") + ") VALUES (3, '2024-01-02 10:00:00', 'txt', '" + store + ".txt', 'C:\\data\\" + store + ".txt', '" + store + "', '" + sub + "', "
-                    + (content.Length * 2) + ", " + content.Length + ", '" + stage + "', 'A', '2024-01-01 09:00:00'" + (Lib.IsSQLTempDatabase ? ", 1, 1" : "") + ")");
-            }
-
-            // Calls StartTransferThread as the client does, batch after batch, until the session is complete.
-            public void Run()
-            {
-                Stopwatch sw = Stopwatch.StartNew();
-                while (!Lib.TransCompleted && sw.Elapsed < TimeSpan.FromSeconds(60)) RunOnce();
-            }
-
-            public void RunOnce()
-            {
-                Stopwatch sw = Stopwatch.StartNew();
-                Lib.StartTransferThread();
-                while (Lib.ST_TransferStatus == "Running" && sw.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(100);
-                Assert.Equal("Completed", Lib.ST_TransferStatus);
-            }
-
-            public DataTable Query(string file, string sql)
-            {
-                return SqliteStandIn.Query(file, sql);
+                Lib.SR_TempDBLocation = Dir;
+                Lib.SR_TempDBName = "Temp.mdb";
+                Lib.MDBName = "RBCatalog.mdb";
+                Lib.ST_DBTempConnString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + Dir + "\\DBTemp.mdb";
+                TempDb = TestHelpers.CreateDb(Path.Combine(Dir, "Temp.mdb"));
+                CatalogDb = TestHelpers.CreateDb(Path.Combine(Dir, "RBCatalog.mdb"));
+                RegistryDb = TestHelpers.CreateDb(Path.Combine(Dir, "DBTemp.mdb"));
+                SqliteStandIn.Execute(RegistryDb, "INSERT INTO [DBNames] VALUES ('Temp.mdb', '1')");
             }
         }
 
+        public string TempTable { get { return Lib.IsSQLTempDatabase ? "SqlTempCatalog" : "Catalog_Temp"; } }
+
+        // A prepared file under SR_TemPath\<SubFolder>\<StoreName> and its temp row.
+        public void AddFile(string sub, string store, string content, string stage = "2")
+        {
+            string file = Path.Combine(Lib.SR_TemPath, sub, store);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, content);
+            SqliteStandIn.Execute(TempDb, "INSERT INTO [" + TempTable + "] ([SetNameID], [DateStamp], [Extension], [File], [Filename], [StoreName], [SubFolder], [OrigSize], [PrepSize], [ProcessStage], [Attributes], [ModifiedDate]"
+                + (Lib.IsSQLTempDatabase ? ", [IsScan], [IsPrep]" : "") + ") VALUES (3, '2024-01-02 10:00:00', 'txt', '" + store + ".txt', 'C:\\data\\" + store + ".txt', '" + store + "', '" + sub + "', "
+                + (content.Length * 2) + ", " + content.Length + ", '" + stage + "', 'A', '2024-01-01 09:00:00'" + (Lib.IsSQLTempDatabase ? ", 1, 1" : "") + ")");
+        }
+
+        // Calls StartTransferThread as the client does, batch after batch, until the session is complete.
+        public void Run()
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!Lib.TransCompleted && sw.Elapsed < TimeSpan.FromSeconds(60)) RunOnce();
+        }
+
+        public void RunOnce()
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            Lib.StartTransferThread();
+            while (Lib.ST_TransferStatus == "Running" && sw.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(100);
+            Assert.Equal("Completed", Lib.ST_TransferStatus);
+        }
+
+        public DataTable Query(string file, string sql)
+        {
+            return SqliteStandIn.Query(file, sql);
+        }
+    }
+
+    public class SessionTests
+    {
         [Fact]
         public void Jet_session_uploads_verifies_and_catalogues_the_ready_files()
         {
