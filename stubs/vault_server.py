@@ -113,6 +113,13 @@ class VaultDTP(DTPHandler):
             return b""
         return data
 
+    def close(self):
+        # The upload is committed (renamed, RcdID filled in) before the 226 reply goes out.
+        resp, self._resp = self._resp, None
+        DTPHandler.close(self)
+        if resp:
+            self.cmd_channel.respond(resp[0], logfun=resp[1])
+
     def handle_error(self):
         if isinstance(sys.exc_info()[1], ConnectionResetError):
             self._resp = ("426 Connection reset by client; transfer aborted.", logging.getLogger("pyftpdlib").info)
