@@ -25,25 +25,22 @@ namespace VelreVel
                 try
                 {
                     List<string> lines = File.Exists(path) ? new List<string>(File.ReadAllLines(path)) : new List<string>();
-                    int end = lines.Count, i = 0;
-                    for (; i < lines.Count && !IsSection(lines[i], Section); i++) ;
-                    if (i == lines.Count)
+                    int i = lines.FindIndex(line => IsSection(line, Section)), end;
+                    if (i < 0)
                     {
                         lines.Add("[" + Section + "]");
+                        i = lines.Count - 1;
                     }
-                    else
+                    for (end = i + 1; end < lines.Count && !lines[end].Trim().StartsWith("["); end++)
                     {
-                        for (end = i + 1; end < lines.Count && !lines[end].Trim().StartsWith("["); end++)
+                        if (IsKey(lines[end], Key))
                         {
-                            if (IsKey(lines[end], Key))
-                            {
-                                lines[end] = Key + "=" + Value;
-                                File.WriteAllLines(path, lines.ToArray());
-                                return;
-                            }
+                            lines[end] = Key + "=" + Value;
+                            File.WriteAllLines(path, lines.ToArray());
+                            return;
                         }
                     }
-                    lines.Insert(i == lines.Count - 1 ? lines.Count : end, Key + "=" + Value);
+                    lines.Insert(end, Key + "=" + Value);
                     File.WriteAllLines(path, lines.ToArray());
                 }
                 catch (IOException)
