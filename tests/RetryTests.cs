@@ -74,11 +74,13 @@ namespace VelreVel.Tests
             }
         }
 
-        // The caller's part: rbTransfer.exe (built beside the tests) stands in the caller's current directory, which is MDBPath.
+        // The caller's part: rbTransfer.exe (built beside the tests), with the library beside it, stands in the caller's
+        // current directory, which is MDBPath.
         static void RunWithRbTransfer(Session s)
         {
             string cwd = Environment.CurrentDirectory;
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rbTransfer.exe"), Path.Combine(s.Dir, "rbTransfer.exe"));
+            foreach (string file in new[] { "rbTransfer.exe", "VelreVel.dll", "VelreVel.Stubs.dll" })
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(s.Dir, file));
             Environment.CurrentDirectory = s.Dir;
             try
             {
