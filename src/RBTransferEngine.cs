@@ -644,7 +644,7 @@ namespace VelreVel
                                                         }
                                                         if (BackupProgressStatus == "Pause")
                                                         {
-                                                            i -= 1;
+                                                            while (BackupProgressStatus == "Pause") System.Threading.Thread.Sleep(1000);
                                                         }
                                                         if (ST_VerifyFileinServer)
                                                         {
@@ -975,7 +975,7 @@ namespace VelreVel
                                                         }
                                                         if (BackupProgressStatus == "Pause")
                                                         {
-                                                            i -= 1;
+                                                            while (BackupProgressStatus == "Pause") System.Threading.Thread.Sleep(1000);
                                                         }
 
                                                         IsFileTransferred = false;
@@ -1362,6 +1362,10 @@ namespace VelreVel
                                     lstSplitFilename = null;
                                     dtSplit = null;
                                 }
+                                if (objDTtransfer == null)
+                                {
+                                    break;
+                                }
                             }
                             else
                             {
@@ -1427,7 +1431,7 @@ namespace VelreVel
                                         }
                                         else if (BackupProgressStatus == "Pause")
                                         {
-                                            i -= 1;
+                                            while (BackupProgressStatus == "Pause") System.Threading.Thread.Sleep(1000);
                                         }
 
                                         WriteLogFile("StartTransfer(). --> ST_VerifyFileinServer : " + ST_VerifyFileinServer, 3, 1);
@@ -1612,7 +1616,7 @@ namespace VelreVel
                                         }
                                         else if (BackupProgressStatus == "Pause")
                                         {
-                                            i -= 1;
+                                            while (BackupProgressStatus == "Pause") System.Threading.Thread.Sleep(1000);
                                         }
 
                                         IsFileTransferred = false;

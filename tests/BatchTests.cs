@@ -95,6 +95,39 @@ namespace VelreVel.Tests
             }
         }
 
+        // A Jet row without Filename, an SQL row without DateStamp: refused by the catalogue, kept in the batch for a later commit.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void A_row_the_catalogue_refuses_stays_in_the_batch(bool sql)
+        {
+            using (VaultServer vault = new VaultServer())
+            {
+                string dir = TestHelpers.NewDir(), batch, catalog;
+                TransferLibrary lib;
+                if (sql)
+                {
+                    lib = SqlLibrary(vault, dir);
+                    batch = SqliteStandIn.SqlServerFile(dir, "RBTemp");
+                    catalog = SqliteStandIn.SqlServerFile(dir, "RBBACKUP");
+                    SqliteStandIn.Execute(batch, "INSERT INTO [SqlTempCatalog] " + Cols + ", [IsScan], [IsPrep], [DateStamp], [ModifiedDate]) VALUES " +
+                        "(7, '001', 'C:\\d\\a.txt', 'a.rbz', '/001', '2', NULL, 1, 1, '2024-01-15 10:30:00', '2024-01-14 09:00:00'), " +
+                        "(7, '001', 'C:\\d\\b.txt', 'b.rbz', '/001', '2', NULL, 1, 1, NULL, '2024-01-14 09:00:00')");
+                }
+                else
+                {
+                    batch = TestHelpers.CreateDb(Path.Combine(dir, "Batch.mdb"));
+                    catalog = TestHelpers.CreateDb(Path.Combine(dir, "RBCatalog.mdb"));
+                    lib = JetLibrary(vault, dir);
+                    SqliteStandIn.Execute(batch, "INSERT INTO [Catalog_Temp] " + Cols + ") VALUES (7, '001', 'C:\\d\\a.txt', 'a.rbz', '/001', '4', NULL), (7, '001', '', 'b.rbz', '/001', '4', NULL)");
+                }
+
+                Assert.Equal("Completed", RunBatch(lib, dir, "Batch.mdb").Last());
+                Assert.Equal(new[] { "a.rbz" }, Names(catalog, "SELECT [StoreName] FROM [Catalog]"));
+                Assert.Equal(new[] { "b.rbz" }, Names(batch, "SELECT [StoreName] FROM [" + (sql ? "SqlTempCatalog" : "Catalog_Temp") + "]"));
+            }
+        }
+
         [Fact]
         public void Stored_procedure_inserts_every_row_of_the_batch()
         {

@@ -77,6 +77,38 @@ namespace VelreVel.Tests
             }
         }
 
+        // No bucket on the S3 side, and a Drive location that cannot be made: both copies fail, the vault upload does not.
+        [Fact]
+        public void Failed_cloud_copies_are_logged_and_the_vault_copy_is_catalogued()
+        {
+            using (VaultServer vault = new VaultServer())
+            using (LocalS3 s3 = new LocalS3())
+            {
+                Session s = new Session(vault, false);
+                s.AddFile("SUB", "f1.rbz", "vault only");
+                try
+                {
+                    TransferLibrary.IsS3Transfer = TransferLibrary.IsGoogleDriveTransfer = true;
+                    TransferLibrary.rbAWSRegionEndpoint = s3.Url;
+                    TransferLibrary.rbAWSBucketName = "no-such-bucket";
+                    TransferLibrary.rbAWSAccessKey = "key";
+                    TransferLibrary.rbAWSSecretKey = "secret";
+                    TransferLibrary.GoogleDriveJasonName = Path.Combine(s.Dir, "%session$info.ini", "client.json");
+                    s.Run();
+                }
+                finally
+                {
+                    TransferLibrary.IsS3Transfer = TransferLibrary.IsGoogleDriveTransfer = false;
+                }
+
+                Assert.Equal("vault only", File.ReadAllText(vault.PathOf("SUB/f1.rbz")));
+                Assert.Single(s.Query(s.CatalogDb, "SELECT * FROM [Catalog]").Rows);
+                string log = File.ReadAllText(Path.Combine(s.Dir, "Transfer.log"));
+                Assert.Contains("Excp(FileTransfer()) S3.", log);
+                Assert.Contains("Excp(FileTransfer()) Google.", log);
+            }
+        }
+
         [Fact]
         public void Google_Drive_file_ID_is_stored_with_the_catalogued_file()
         {

@@ -100,6 +100,7 @@ namespace VelreVel.Tests
                 Assert.Equal("S1", file.FolderName);
                 Assert.True(lib.IsBaseExist("S1", false, true));
                 Assert.False(lib.IsBaseExist("S2", false, true));
+                Assert.Empty(lib.sync_GetServerFiles("NOPE", true, true));
             }
         }
 

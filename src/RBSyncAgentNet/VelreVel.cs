@@ -586,8 +586,8 @@ namespace VelreVel
                 i = sIn.LastIndexOf('.');
                 if (i >= 0)
                 {
-                    sOutD = sIn.Substring(i - 8, 2) + sIn.Substring(i - 6, 2) + sIn.Substring(i - 12, 4);
-                    sOutT = sIn.Substring(i - 4, 2) + sIn.Substring(i - 2, 2);
+                    sOutD = sIn.Substring(i - 8, 2) + "/" + sIn.Substring(i - 6, 2) + "/" + sIn.Substring(i - 12, 4);
+                    sOutT = sIn.Substring(i - 4, 2) + ":" + sIn.Substring(i - 2, 2);
                     try
                     {
                         outDate = Convert.ToDateTime(sOutD + " " + sOutT);

@@ -98,7 +98,7 @@ namespace VelreVel
                             }
 
                             WriteLogFile("Excp(InsertPatch_MDB(ExecuteNonQuery). " + "Ex -- " + ex.Message.ToString(), 0, 1);
-                            break;
+                            return false;
                         }
                     }
 
@@ -223,6 +223,7 @@ namespace VelreVel
                         }
 
                         WriteLogFile("Excp(InsertPatch_SQL(ExecuteNonQuery)). " + "Ex -- " + ex.Message.ToString(), 0, 1);
+                        return false;
                     }
 
                     try

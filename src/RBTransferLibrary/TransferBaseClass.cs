@@ -623,6 +623,7 @@ namespace VelreVel
                     }
                     else
                     {
+                        functionReturnValue = false;
                         WriteLogFile("RetryTransferFiletoServer(). --> Re-try failed.", 0);
                         WriteLogFile("RetryTransferFiletoServer(). File : " + sFile.ToString(), 0);
                     }
@@ -639,7 +640,7 @@ namespace VelreVel
 
                 if (mlngFileRetryCNT < FTPFileRetry)
                 {
-                    RetryTransferFiletoServer(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename);
+                    functionReturnValue = RetryTransferFiletoServer(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename);
 
                     if (ex.Message.ToString().Contains("150 Opening Binary mode data connection"))
                     {

@@ -24,10 +24,6 @@ namespace VelreVel
                 {
                     mlngFTPFileRetry = intIntegrityMaxRetry;
                 }
-                else
-                {
-                    mlngFileRetryCNT = 0;
-                }
                 ++mlngFileRetryCNT;
 
                 if (FTPFileRetryAfter > 0)
@@ -40,6 +36,7 @@ namespace VelreVel
                     if (mlngFileRetryCNT > mlngFTPFileRetry)
                     {
                         WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 3, 1);
+                        return false;
                     }
                     else
                     {
@@ -104,7 +101,7 @@ namespace VelreVel
                             catch (Exception) { }
                         }
 
-                        RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
+                        result = RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
                     }
 
                     if (strNpLog == "True" || strNpLog == "Trans") { WriteLogFile("RetryIntegrityFailedFiles step 2.", 0, 1); }
@@ -159,7 +156,7 @@ namespace VelreVel
                                 catch (Exception) { }
                             }
 
-                            RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
+                            result = RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
                         }
                     }
                     else
@@ -175,7 +172,7 @@ namespace VelreVel
 
                 if (mlngFileRetryCNT < FTPFileRetry)
                 {
-                    RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
+                    result = RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
 
                     if (ex.Message.ToString().Contains("150 Opening Binary mode data connection"))
                     {
@@ -483,16 +480,23 @@ namespace VelreVel
                     if (strNpLog == "True" || strNpLog == "Trans") { WriteLogFile("Calling RetryIntegrityFailedFileswithOldClient(). Step 8", 0, 1); }
                 }
 
+                if (!blnIsRunning)
+                {
+                    try { File.Delete(AppendBS(MDBPath) + "BCTransfer.ini"); }
+                    catch { }
+                }
+
                 if (ConnectHSFTP() == true)
                 {
                     WriteLogFile("Ftp is connected!", 0, 1);
                 }
 
-                VerifyServer((AppendFS(sFTPDirectory, sSubFolder) + sDestFileName), lngTraPrepSize);
+                result = VerifyServer((AppendFS(sFTPDirectory, sSubFolder) + sDestFileName), lngTraPrepSize) == lngTraPrepSize;
             }
             catch (Exception ex)
             {
                 WriteLogFile("Excp(RetryIntegrityFailedFileswithOldClient). Ex : " + ex.Message.ToString(), 0, 1);
+                result = false;
                 if (BackupProgressStatus == "Cancel") { return false; }
             }
 

@@ -483,6 +483,7 @@ namespace VelreVel
                                     WriteBackupErrorinSessioninfo(sTrans_DBError);
                                 }
                                 WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB(ExecuteNonQuery)). Ex -- " + Ex.Message.ToString(), 0, 1);
+                                throw;
                             }
                             try { SqlCon.Close(); SqlCon.Dispose(); }
                             catch (Exception Ex)
@@ -664,7 +665,7 @@ namespace VelreVel
                                         WriteBackupErrorinSessioninfo(sTrans_DBError);
                                     }
                                     WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB(ExecuteNonQuery)). Ex -- " + Ex.Message.ToString(), 0, 1);
-                                    break;
+                                    throw;
                                 }
                             }
                             try { oleCon.Close(); oleCon.Dispose(); }
@@ -759,7 +760,7 @@ namespace VelreVel
         {
             try 
             {
-                FTPBytesTransferred += FTPBytesTransferred;
+                mlngFilesTransferred += 1;
             }
             catch (Exception)
             {

@@ -50,6 +50,7 @@ namespace VelreVel
                             for (int i1 = 0; i1 < dt.Rows.Count; i1++)
                             {
                                 transCn.Open();
+                                bool bRowInserted = true;
                                 if (IsSPInsert)
                                 {
                                     try
@@ -497,6 +498,7 @@ namespace VelreVel
                                             WriteBackupErrorinSessioninfo(sTrans_DBError);
                                         }
                                         WriteLogFile("Excp(InsertPrimaryCatalogforTransBatch_SQL()) Stored Procedure SQL Ex: " + exSpCatSql1.Message.ToString(), 0, 0);
+                                        bRowInserted = false;
                                     }
                                 }
                                 else
@@ -765,6 +767,7 @@ namespace VelreVel
                                             WriteLogFile("InsertPrimaryCatalogforTransBatch_SQL() --> Trans ConnString : " + HideConnStringPassword(sTransConnectionString), 0, 1);
                                             WriteLogFile("InsertPrimaryCatalogforTransBatch_SQL() --> Batch ConnString : " + HideConnStringPassword(sBatchConnString), 0, 1);
                                             WriteLogFile("InsertPrimaryCatalogforTransBatch_SQL() --> Query : " + strQuery, 0, 1);
+                                            bRowInserted = false;
                                         }
                                     }
                                 }
@@ -788,7 +791,7 @@ namespace VelreVel
                                 }
                                 catch (Exception) { }
                                 //Final Delete CatalogTemp data from Batch DB                                    
-                                if (!DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dt.Rows[i1]["ID"].ToString())))
+                                if (bRowInserted && !DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dt.Rows[i1]["ID"].ToString())))
                                 {
                                     DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dt.Rows[i1]["ID"].ToString()));
                                 }

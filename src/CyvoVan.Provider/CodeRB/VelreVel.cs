@@ -513,7 +513,7 @@ namespace VelreVel
 			}
 			catch (Exception ex)
 			{
-				VerifyServerSize = PrepSize;
+				VerifyServerSize = 0;
 				string strError = ex.Message;
 				WriteLogFile("Excp(VerifyServer()). -- Ex : " + strError, 0);
 				WriteLogFile("VerifyServer(). --> sFileName : " + sFileName, 0);

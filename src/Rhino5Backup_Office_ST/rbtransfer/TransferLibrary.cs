@@ -445,8 +445,11 @@ namespace VelreVel
                             {
                                 cmdDelete.Dispose();
                                 da.Dispose();
-                                objDBConn.Close();
-                                objDBConn.Dispose();
+                                if (!retryFill)
+                                {
+                                    objDBConn.Close();
+                                    objDBConn.Dispose();
+                                }
 
                                 try { ds.Dispose(); }
                                 catch (Exception ex)

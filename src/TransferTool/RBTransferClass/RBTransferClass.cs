@@ -105,7 +105,7 @@ namespace VelreVel
                 {
                     try
                     {
-                        if (!IsBaseExist(sSubFolder,false,true))
+                        if (!IsBaseExist(sSubFolder,false,true) && sync_Errormsg == "")
                         {
                             ftpClnt.SendCommand("RMDF " + AppendFS(sFTPDirectory, sSubFolder));   //RMDF
                             return true;
@@ -128,7 +128,7 @@ namespace VelreVel
                     {
                         try
                         {
-                            if (!IsBaseExist(sSubFolder, false, true))
+                            if (!IsBaseExist(sSubFolder, false, true) && sync_Errormsg == "")
                             {
                                 ftpClnt.SendCommand("RMDF " + AppendFS(sFTPDirectory, sSubFolder));   //RMDF
                                 return true;
@@ -194,6 +194,7 @@ namespace VelreVel
             }
             catch (Exception ex)
             {
+                sync_Errormsg = ex.Message.ToString();
                 WriteLogFile("Excp(IsBaseExist()). -- Ex : " + ex.Message.ToString(), 0, 1);
             }
             if (SambaFileRetryCNT < 5)
@@ -213,6 +214,10 @@ namespace VelreVel
                     SambaFileRetryCNT++;
                     bBaseExist = IsBaseExist(sFolderName,bwithFileSize,bAllFiles);
                 }
+            }
+            else if (lstEntriesNew == null)
+            {
+                sync_Errormsg = "Unable to list the folder in server.";
             }
             return bBaseExist;            
         }
@@ -401,7 +406,7 @@ namespace VelreVel
                 if (SambaRetryCNT <= SambaRetry)
                 {
                     System.Threading.Thread.Sleep(3000);
-                    sync_DoFTPFileListing("*.*", sSearchCriteria);
+                    sync_DoFTPFileListing(sListSpec, sSearchCriteria);
                 }
             }
             return lstEntriesNew;

@@ -186,7 +186,7 @@ namespace VelreVel
                             WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraByte : " + sTraByte, 0, 1);
                             WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraErrMsg : " + sTraErrMsg, 0, 1);
 
-                        } while (!(IsTraCom == "True" && (sTraStat == "Error" || sTraStat == "Completed")));
+                        } while (!(IsTraCom == "True" && (sTraStat == "Error" || sTraStat == "Completed")) && IsProcessOpen("velreVel"));
                         WriteLogFile("Calling RetryIntegrityFailedFileswithOldClient(). Step 5", 0, 1);
                         WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> Do While End.", 0, 1);
                         WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraStat : " + sTraStat, 0, 1);
@@ -211,7 +211,7 @@ namespace VelreVel
                             return true;
 
                         }
-                        else if (sTraStat == "Error")
+                        else
                         {
                             WriteLogFile("Calling RetryIntegrityFailedFileswithOldClient(). Step 7", 0, 1);
 
@@ -359,7 +359,7 @@ namespace VelreVel
                                 WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraStat : " + sTraStat, 0, 1);
                                 WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraByte : " + sTraByte, 0, 1);
                                 WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraErrMsg : " + sTraErrMsg, 0, 1);
-                            } while (!(IsTraCom == "True" && (sTraStat == "Error" || sTraStat == "Completed")));
+                            } while (!(IsTraCom == "True" && (sTraStat == "Error" || sTraStat == "Completed")) && IsProcessOpen("velreVel"));
                             WriteLogFile("Calling RetryIntegrityFailedFileswithOldClient(). Step 5.", 0, 1);
                             WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> Do While End.", 0, 1);
                             WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraStat : " + sTraStat, 0, 1);
@@ -382,7 +382,7 @@ namespace VelreVel
                                 return true;
 
                             }
-                            else if (sTraStat == "Error")
+                            else
                             {
                                 WriteLogFile("Calling RetryIntegrityFailedFileswithOldClient(). Step 7.", 0, 1);
 
@@ -409,6 +409,7 @@ namespace VelreVel
                     }
                     else
                     {
+                        RetVal = false;
                         WriteLogFile("RetryIntegrityFailedFileswithOldClient(). --> Re-try failed.", 0, 1);
                         WriteLogFile("RetryIntegrityFailedFileswithOldClient(). File : " + sFile, 0, 1);
                     }
@@ -427,7 +428,7 @@ namespace VelreVel
                 // Function shows the actual not transferred file error.
                 if (mlngFileRetryCNT < FTPFileRetry)
                 {
-                    RetryIntegrityFailedFileswithOldClient(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
+                    RetVal = RetryIntegrityFailedFileswithOldClient(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
 
                     if (e1.Message.ToString().Contains("150 Opening Binary mode data connection"))
                     {
@@ -781,6 +782,7 @@ namespace VelreVel
                     }
                     else
                     {
+                        RetVal = false;
                         WriteLogFile("RetryTransferFiletoServer(). --> Re-try failed.", 0, 1);
                         WriteLogFile("RetryTransferFiletoServer(). File : " + sFile, 0, 1);
                     }
@@ -790,7 +792,7 @@ namespace VelreVel
             {
                 if (mlngFileRetryCNT < FTPFileRetry)
                 {
-                    RetryTransferFiletoServer(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename);
+                    RetVal = RetryTransferFiletoServer(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename);
                 }
                 else
                 {

@@ -324,6 +324,7 @@ namespace VelreVel
                                                 WriteLogFile("Excp(InsertPrimaryCatalogforServerTransfer_MDB()). Ex -- " + ex.Message.ToString(), 0, 1);
                                                 WriteLogFile("InsertPrimaryCatalogforServerTransfer_MDB() --> Trans. ConnString : " + GetLogSafeConnString(sTransConnString), 0, 1);
                                                 WriteLogFile("InsertPrimaryCatalogforServerTransfer_MDB() --> Query : " + query, 0, 1);
+                                                return false;
                                             }
                                         }
                                         else
@@ -339,6 +340,7 @@ namespace VelreVel
                                             WriteLogFile("Excp(InsertPrimaryCatalogforServerTransfer_MDB()). Ex -- " + ex.Message.ToString(), 0, 1);
                                             WriteLogFile("InsertPrimaryCatalogforServerTransfer_MDB() --> Trans. ConnString : " + GetLogSafeConnString(sTransConnString), 0, 1);
                                             WriteLogFile("InsertPrimaryCatalogforServerTransfer_MDB() --> Query : " + query, 0, 1);
+                                            return false;
                                         }
                                     }
                                     break;

@@ -311,6 +311,7 @@ namespace VelreVel
 							break;
 						}
 						WriteLogFile("Failed to establish connection to the server, Error: " + sFTPError.ToString(), 0, 1);
+						break;
 					}
 				}
 			}

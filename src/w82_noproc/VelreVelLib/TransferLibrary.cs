@@ -51,6 +51,8 @@ namespace VelreVel
                             for (int i = 0; i < dtTemp.Rows.Count; i++)
                             {
                                 cnMDBCatalog.Open();
+                                iretryCommand = 0;
+                                bool bRowInserted = true;
 
                                 insQry = "INSERT INTO [Catalog] ([DateStamp], [SetNameID], [Extension], [File], [Restore], [Status], [Attributes], [Filename], [StoreMethod], [StoreName], [LongPathID], [OrigSize], [PrepSize], [PrepResult], [TrfResult], [EncryptMethod], [SubFolder], [Patch], ";
 
@@ -436,6 +438,7 @@ namespace VelreVel
                                                     WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() --> Batch ConnString : " + MaskConnString(sBatchConnString), 0, 1);
 
                                                     WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() --> Query : " + insQry, 0, 1);
+                                                    bRowInserted = false;
                                                 }
                                             }
                                             else
@@ -453,6 +456,7 @@ namespace VelreVel
                                                 WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() --> Batch ConnString : " + MaskConnString(sBatchConnString), 0, 1);
 
                                                 WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() --> Query : " + insQry, 0, 1);
+                                                bRowInserted = false;
                                             }
                                             #endregion
                                         }
@@ -493,7 +497,7 @@ namespace VelreVel
 
                                 #region retryCode
                                 // the delete is tried once more if it fails
-                                if (!DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dtTemp.Rows[i]["ID"].ToString())))
+                                if (bRowInserted && !DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dtTemp.Rows[i]["ID"].ToString())))
                                 {
                                     DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dtTemp.Rows[i]["ID"].ToString()));
                                 }

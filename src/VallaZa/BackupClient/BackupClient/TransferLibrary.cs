@@ -566,6 +566,7 @@ namespace VelreVel
                                     WriteBackupErrorinSessioninfo(sTrans_DBError);
                                 }
                                 WriteLogFile("Excp(InsertPrimaryCatalogforServerTransfer_SQL()) Stored Procedure SQL Ex: " + ex.Message.ToString(), 0, 0);
+                                return false;
                             }
                         }
                         else
@@ -953,6 +954,7 @@ namespace VelreVel
                                     WriteLogFile("Excp(InsertPrimaryCatalogforServerTransfer_SQL()). Ex -- " + ex.Message.ToString(), 0, 1);
                                     WriteLogFile("InsertPrimaryCatalogforServerTransfer_SQL() --> Trans. ConnectionString : " + MaskConnectionString(sTransConnectionString), 0, 1);
                                     WriteLogFile("InsertPrimaryCatalogforServerTransfer_SQL() --> Query : " + sQuery, 0, 1);
+                                    return false;
                                 }
                             }
                         }

@@ -335,7 +335,9 @@ namespace VelreVel
                         }
                     }
                     catch (Exception exS3)
-                    { }
+                    {
+                        WriteLogFile("Excp(FileTransfer()) S3. Ex -- " + exS3.Message.ToString(), 0, 1);
+                    }
 
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
@@ -389,7 +391,9 @@ namespace VelreVel
                         }
                     }
                     catch (Exception exS3)
-                    { }
+                    {
+                        WriteLogFile("Excp(FileTransfer()) Google. Ex -- " + exS3.Message.ToString(), 0, 1);
+                    }
 
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
