@@ -12,7 +12,7 @@ namespace VelreVel
 
         bool InsertPrimaryCatalogforTransBatch_MDB(string sBatchConnString, int setID,string sTransConnString)
         {
-            bool bloatKeyVal = false;
+            bool IsPluginExist = false;
             int iretry = 0;
             int iretryCommand = 0;
 
@@ -65,7 +65,7 @@ namespace VelreVel
 
                                 if (!String.IsNullOrEmpty(dtTemp.Rows[i]["Plugin"].ToString()))
                                 {
-                                    bloatKeyVal = true;
+                                    IsPluginExist = true;
                                     insQry += "[Plugin], ";
                                 }
 
@@ -376,17 +376,17 @@ namespace VelreVel
                                                         // compare total chunck count and total transfered chunck count
                                                         if (TotalChunckCount == TotalChunckTransferCount)
                                                         {
-                                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, true,sTransConnString,bloatKeyVal);
-                                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, true, false, sTransConnString, bloatKeyVal);
+                                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, true,sTransConnString,IsPluginExist);
+                                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, true, false, sTransConnString, IsPluginExist);
                                                         }
                                                         else
                                                         {
-                                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false,sTransConnString,bloatKeyVal);
+                                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false,sTransConnString,IsPluginExist);
                                                         }
                                                     }
                                                     else
                                                     {
-                                                        UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnString, bloatKeyVal);
+                                                        UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnString, IsPluginExist);
                                                     }
                                                 }
                                             }

@@ -12,7 +12,7 @@ namespace VelreVel
         private bool InsertPrimaryCatalogforServerTransfer_MDB(string sTransConnString, int count)
         {
             int nrepeat_locking_retry = 0, nrepeat_noconnect_retry = 0;
-            bool DeletedFlag = false;
+            bool IsPluginExist = false;
             
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
@@ -49,7 +49,7 @@ namespace VelreVel
 
                             if (!string.IsNullOrEmpty(objDTtransfer.Rows[count]["Plugin"].ToString()))
                             {
-                                DeletedFlag = true;
+                                IsPluginExist = true;
                                 query = query + "[Plugin], ";
                             }
 
@@ -284,17 +284,17 @@ namespace VelreVel
                                             {
                                                 if (TotalChunckCount == TotalChunckTransferCount)
                                                 {
-                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, true, sTransConnString, DeletedFlag);
-                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, true, false, sTransConnString, DeletedFlag);
+                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, true, sTransConnString, IsPluginExist);
+                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, true, false, sTransConnString, IsPluginExist);
                                                 }
                                                 else
                                                 {
-                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnString, DeletedFlag);
+                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnString, IsPluginExist);
                                                 }
                                             }
                                             else
                                             {
-                                                UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnString, DeletedFlag);
+                                                UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnString, IsPluginExist);
                                             }
 
                                         }

@@ -32,7 +32,7 @@ namespace VelreVel
         /// <returns>True | False</returns>
         private bool InsertPrimaryCatalogforServerTransfer_SQL(string sTransConnectionString, int count)
         {
-            bool result = false;
+            bool IsPluginExist = false;
             long catID = 0;
             SqlParameter CatID = new SqlParameter();
             Int64 returnedValue = 0;
@@ -290,7 +290,7 @@ namespace VelreVel
                                 }
                                 else
                                 {
-                                    result = true;
+                                    IsPluginExist = true;
                                     objCommand.Parameters.AddWithValue("@_Plugin", objDTtransfer.Rows[count]["Plugin"].ToString());
                                 }
 
@@ -528,18 +528,18 @@ namespace VelreVel
                                         if (TotalChunckCount == TotalChunckTransferCount)
                                         {
                                             ////For Processing
-                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, true, sTransConnectionString, result);
-                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, true, false, sTransConnectionString, result);
+                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, true, sTransConnectionString, IsPluginExist);
+                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, true, false, sTransConnectionString, IsPluginExist);
                                         }
                                         else
                                         {
-                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnectionString, result);
+                                            UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnectionString, IsPluginExist);
                                         }
                                     }
                                     else
                                     {
                                         ////Both will be updated during InsertBBCatalog insertion
-                                        UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnectionString, result);
+                                        UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnectionString, IsPluginExist);
                                     }
                                 }
 
@@ -580,7 +580,7 @@ namespace VelreVel
                             sQuery += "[FullPFolder], ";
                             if (!string.IsNullOrEmpty(objDTtransfer.Rows[count]["Plugin"].ToString()))
                             {
-                                result = true;
+                                IsPluginExist = true;
                                 sQuery += "[Plugin], ";
                             }
                             sQuery += "[BackupLocation], [DependentFolder], [DependentSN], [ModifiedDate], [PatchResult], [LPathID], [PartialPurge], [ProcessStage], [FileIndex], [FileVersion], [Split], [BitBackupModule], [SplitCount], [CloudBackupLocation], [S3ID], [ODID], [GDID], [OneDriveFileID], [GoogleDriveFileID], [BBCatID])";
@@ -927,18 +927,18 @@ namespace VelreVel
                                                 if (TotalChunckCount == TotalChunckTransferCount)
                                                 {
                                                     ////For Processing
-                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, true, sTransConnectionString, result);
-                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, true, false, sTransConnectionString, result);
+                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, true, sTransConnectionString, IsPluginExist);
+                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, true, false, sTransConnectionString, IsPluginExist);
                                                 }
                                                 else
                                                 {
-                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnectionString, result);
+                                                    UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnectionString, IsPluginExist);
                                                 }
                                             }
                                             else
                                             {
                                                 ////Both will be updated during InsertBBCatalog insertion
-                                                UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnectionString, result);
+                                                UpdateToBBCatalog(BBCatID, TotalChunckCount, TotalChunckTransferCount, BBOrigName, BBExtension, false, false, sTransConnectionString, IsPluginExist);
                                             }
                                         }
                                     }
