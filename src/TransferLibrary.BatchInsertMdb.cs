@@ -272,21 +272,21 @@ namespace VelreVel
                                             int ixIndex = Convert.ToInt32(0);
 
 
-                                            FileInfo Files = new FileInfo(dtTemp.Rows[i]["FileName"].ToString());
+                                            FileInfo fi = new FileInfo(dtTemp.Rows[i]["FileName"].ToString());
 
-                                            string filename2 = Files.DirectoryName;
+                                            string dirName = fi.DirectoryName;
 
                                             if (ixIndex > 0)
                                             {
                                                 command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(0));
                                             }
-                                            else if (filename2.Trim().Length == 3)
+                                            else if (dirName.Trim().Length == 3)
                                             {
                                                 command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(2));
                                             }
                                             else
                                             {
-                                                command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(filename2.Trim().Length.ToString()));
+                                                command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(dirName.Trim().Length.ToString()));
                                             }
                                             command.Parameters.AddWithValue("@FileVersion", strVersion);
 

@@ -14,7 +14,7 @@ namespace VelreVel
         private bool InsertPrimaryCatalogforTransBatch_SQL(string sBatchConnString, int intSetID, string sTransConnectionString)
         {
             long intCount = 0;
-            long i = 0;
+            long lngCatalogID = 0;
             SqlParameter CatalogIDParam = new SqlParameter();
             bool IsPluginExist = false;
             bool blnStatus = false;
@@ -482,7 +482,7 @@ namespace VelreVel
                                         {
                                             try
                                             {
-                                                i = Convert.ToInt64(CatalogIDParam.Value);
+                                                lngCatalogID = Convert.ToInt64(CatalogIDParam.Value);
                                             }
                                             catch (Exception) { }
                                         }
@@ -712,7 +712,7 @@ namespace VelreVel
                                                 command.CommandTimeout = intCommandTimeOut;
                                                 if (bSplit)
                                                 {
-                                                    i = Convert.ToInt64(command.ExecuteScalar());
+                                                    lngCatalogID = Convert.ToInt64(command.ExecuteScalar());
                                                 }
                                                 else
                                                 {
@@ -787,7 +787,7 @@ namespace VelreVel
                                 try
                                 {
                                     if (bSplit)
-                                        catID = i;
+                                        catID = lngCatalogID;
                                 }
                                 catch (Exception) { }
                                 //Final Delete CatalogTemp data from Batch DB                                    

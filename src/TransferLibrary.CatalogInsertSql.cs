@@ -49,7 +49,7 @@ namespace VelreVel
 
             string sQuery = "";
             SqlCommand objCommand;
-            string sFile_2;
+            string sDirName;
             int iLPathID;
             string sStore;
             TransferLibrary objTransferLibrary;
@@ -372,7 +372,7 @@ namespace VelreVel
                                 try
                                 {
                                     System.IO.FileInfo objFileInfo = new System.IO.FileInfo(objDTtransfer.Rows[count]["FileName"].ToString());
-                                    sFile_2 = objFileInfo.DirectoryName;
+                                    sDirName = objFileInfo.DirectoryName;
                                     if (objDTtransfer.Rows[count]["LPathID"].ToString() == "")
                                     {
                                         iLPathID = 0;
@@ -390,13 +390,13 @@ namespace VelreVel
                                     {
                                         objCommand.Parameters.AddWithValue("@_FileIndex", "0");
                                     }
-                                    else if (sFile_2.Trim().Length == 3)
+                                    else if (sDirName.Trim().Length == 3)
                                     {
                                         objCommand.Parameters.AddWithValue("@_FileIndex", "2");
                                     }
                                     else
                                     {
-                                        objCommand.Parameters.AddWithValue("@_FileIndex", Convert.ToString(sFile_2.Length));
+                                        objCommand.Parameters.AddWithValue("@_FileIndex", Convert.ToString(sDirName.Length));
                                     }
                                 }
                                 catch (Exception)
@@ -783,7 +783,7 @@ namespace VelreVel
                                     command.Parameters.AddWithValue("@PartialPurge", objDTtransfer.Rows[count]["PartialPurge"].ToString());
                                     command.Parameters.AddWithValue("@ProcessStage", objDTtransfer.Rows[count]["ProcessStage"].ToString());
                                     System.IO.FileInfo objFileInfo = new System.IO.FileInfo(objDTtransfer.Rows[count]["FileName"].ToString());
-                                    sFile_2 = objFileInfo.DirectoryName;
+                                    sDirName = objFileInfo.DirectoryName;
                                     /* Folder original name & modified folder name mapping. */
                                     try
                                     {
@@ -810,13 +810,13 @@ namespace VelreVel
                                     {
                                         command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(0));
                                     }
-                                    else if (sFile_2.Trim().Length == 3)
+                                    else if (sDirName.Trim().Length == 3)
                                     {
                                         command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(2));
                                     }
                                     else
                                     {
-                                        command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(sFile_2.Trim().Length.ToString()));
+                                        command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(sDirName.Trim().Length.ToString()));
                                     }
 
                                     command.Parameters.AddWithValue("@FileVersion", strVersion);
@@ -901,7 +901,7 @@ namespace VelreVel
                                         SelectFromBBCatalog(BBCatID, sTransConnectionString);
                                     }
 
-                                    int intCatID = 0;
+                                    int iRowsAffect = 0;
                                     objTransferLibrary = this;
 
                                     lock (objTransferLibrary)
@@ -915,11 +915,11 @@ namespace VelreVel
                                         }
                                         else
                                         {
-                                            intCatID = command.ExecuteNonQuery();
+                                            iRowsAffect = command.ExecuteNonQuery();
                                         }
 
                                         //If BBCatalog ID exist, update the same
-                                        if (intCatID != 0 && BBCatID > 0)
+                                        if (iRowsAffect != 0 && BBCatID > 0)
                                         {
                                             TotalChunckTransferCount++;
                                             if (BBCatIDStatus == 1)

@@ -387,13 +387,13 @@ namespace VelreVel
                         while (retryFill)
                         {
                             retryFill = false;
-                            OleDbCommand cmdDelete = null;
+                            OleDbCommand cmdSelect = null;
                             OleDbDataAdapter da = null;
                             try
                             {
-                                cmdDelete = new OleDbCommand(sSQL, objDBConn);
-                                cmdDelete.CommandTimeout = intCommandTimeOut;
-                                da = new OleDbDataAdapter(cmdDelete);
+                                cmdSelect = new OleDbCommand(sSQL, objDBConn);
+                                cmdSelect.CommandTimeout = intCommandTimeOut;
+                                da = new OleDbDataAdapter(cmdSelect);
 
                                 da.Fill(ds, "[Catalog]");
                                 if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
@@ -443,7 +443,7 @@ namespace VelreVel
                             }
                             finally
                             {
-                                cmdDelete.Dispose();
+                                cmdSelect.Dispose();
                                 da.Dispose();
                                 if (!retryFill)
                                 {

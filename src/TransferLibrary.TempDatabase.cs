@@ -227,7 +227,7 @@ namespace VelreVel
                     WriteLogFile("GetData_MDB() --> sSQL : " + (sSQL.ToString()), 0, 1);
                 }
 
-            StarTator:
+            retrymdb:
             while (true)
             {
                 try
@@ -259,7 +259,7 @@ namespace VelreVel
                                     {
                                         System.Threading.Thread.Sleep(MDB_DELAY);
                                         iInside++;
-                                        goto StarTator;
+                                        goto retrymdb;
                                     }
                                     else
                                     {
