@@ -336,7 +336,7 @@ namespace VelreVel
                 }
 
                 WriteLogFile("Excp(GetCatalogTempRecordsforBatch()). Ex -- " + ex.Message.ToString(), 0, 1);
-                WriteLogFile("GetCatalogTempRecordsforBatch() --> sQuery : " + strQry.ToString(), 0, 1);
+                WriteLogFile("GetCatalogTempRecordsforBatch() --> sQuery : " + strQry, 0, 1);
 
                 if (strNpLog == "DB" || strNpLog == "DB-Trans")
                 {

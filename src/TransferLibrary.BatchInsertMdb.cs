@@ -269,7 +269,7 @@ namespace VelreVel
                                             command.Parameters.AddWithValue("@PartialPurge", dtTemp.Rows[i]["PartialPurge"].ToString());
                                             command.Parameters.AddWithValue("@ProcessStage", dtTemp.Rows[i]["ProcessStage"].ToString());
 
-                                            int ixIndex = Convert.ToInt32(0);
+                                            int ixIndex = 0;
 
 
                                             FileInfo fi = new FileInfo(dtTemp.Rows[i]["FileName"].ToString());
@@ -278,15 +278,15 @@ namespace VelreVel
 
                                             if (ixIndex > 0)
                                             {
-                                                command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(0));
+                                                command.Parameters.AddWithValue("@FileIndex", 0);
                                             }
                                             else if (dirName.Trim().Length == 3)
                                             {
-                                                command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(2));
+                                                command.Parameters.AddWithValue("@FileIndex", 2);
                                             }
                                             else
                                             {
-                                                command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(dirName.Trim().Length.ToString()));
+                                                command.Parameters.AddWithValue("@FileIndex", dirName.Trim().Length);
                                             }
                                             command.Parameters.AddWithValue("@FileVersion", strVersion);
 
@@ -358,7 +358,7 @@ namespace VelreVel
                                             TotalChunckCount = 0;
                                             TotalChunckTransferCount = 0;
                                             BBOrigName = "";
-                                            BBCatID = Convert.ToInt64(dtTemp.Rows[i]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(dtTemp.Rows[i]["BBCatID"]));
+                                            BBCatID = dtTemp.Rows[i]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(dtTemp.Rows[i]["BBCatID"]);
                                             if (BBCatID > 0)
                                             {
                                                 // bitFolderBackup changes

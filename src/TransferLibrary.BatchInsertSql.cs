@@ -449,7 +449,7 @@ namespace VelreVel
                                         TotalChunckCount = 0;
                                         TotalChunckTransferCount = 0;
                                         BBOrigName = "";
-                                        BBCatID = Convert.ToInt64((dt.Rows[i1]["BBCatID"] == System.DBNull.Value) ? 0 : Convert.ToInt64(dt.Rows[i1]["BBCatID"]));
+                                        BBCatID = (dt.Rows[i1]["BBCatID"] == System.DBNull.Value) ? 0 : Convert.ToInt64(dt.Rows[i1]["BBCatID"]);
                                         if (BBCatID > 0)
                                         {
                                             SelectFromBBCatalog(BBCatID, sTransConnectionString);
@@ -645,11 +645,11 @@ namespace VelreVel
                                             System.IO.FileInfo lGetDirInfo = new System.IO.FileInfo(dt.Rows[i1]["FileName"].ToString()); //Get Directory Name 
                                             string strLongDirName = lGetDirInfo.DirectoryName;
                                             if (intLPathID > 0)
-                                                command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(0));
+                                                command.Parameters.AddWithValue("@FileIndex", 0);
                                             else if (strLongDirName.Trim().Length == 3) //Root Folder
-                                                command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(2));
+                                                command.Parameters.AddWithValue("@FileIndex", 2);
                                             else
-                                                command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(strLongDirName.Trim().Length));
+                                                command.Parameters.AddWithValue("@FileIndex", strLongDirName.Trim().Length);
                                             command.Parameters.AddWithValue("@FileVersion", strVersion);
 
                                             if (String.IsNullOrEmpty(dt.Rows[i1]["Split"].ToString()))
@@ -701,7 +701,7 @@ namespace VelreVel
                                             TotalChunckCount = 0;
                                             TotalChunckTransferCount = 0;
                                             BBOrigName = "";
-                                            BBCatID = Convert.ToInt64((dt.Rows[i1]["BBCatID"] == System.DBNull.Value) ? 0 : Convert.ToInt64(dt.Rows[i1]["BBCatID"]));
+                                            BBCatID = (dt.Rows[i1]["BBCatID"] == System.DBNull.Value) ? 0 : Convert.ToInt64(dt.Rows[i1]["BBCatID"]);
                                             if (BBCatID > 0)
                                             {
                                                 SelectFromBBCatalog(BBCatID, sTransConnectionString);

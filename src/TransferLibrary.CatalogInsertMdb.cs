@@ -216,11 +216,11 @@ namespace VelreVel
                                         }
 
                                         if (iLPAthId > 0)
-                                        { catalogcmdinsert.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(0)); }
+                                        { catalogcmdinsert.Parameters.AddWithValue("@FileIndex", 0); }
                                         else if (dirName.Trim().Length == 3)
-                                        { catalogcmdinsert.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(2)); }
+                                        { catalogcmdinsert.Parameters.AddWithValue("@FileIndex", 2); }
                                         else
-                                            catalogcmdinsert.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(dirName.Trim().Length.ToString()));
+                                            catalogcmdinsert.Parameters.AddWithValue("@FileIndex", dirName.Trim().Length);
                                         #endregion
 
 
@@ -262,7 +262,7 @@ namespace VelreVel
                                         TotalChunckCount = 0;
                                         TotalChunckTransferCount = 0;
                                         BBOrigName = "";
-                                        BBCatID = Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]));
+                                        BBCatID = objDTtransfer.Rows[count]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]);
                                         if (BBCatID > 0)
                                         {
                                             //TotalChunckCount and TotalChunckTransferCount and status is fetch from BBCatalog when we transfer the last file for the purticular session.

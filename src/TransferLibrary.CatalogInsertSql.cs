@@ -510,7 +510,7 @@ namespace VelreVel
                                     objCommand.Parameters.AddWithValue("@_BBCatID", objDTtransfer.Rows[count]["BBCatID"].ToString());
                                 }
 
-                                BBCatID = Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]));
+                                BBCatID = objDTtransfer.Rows[count]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]);
                                 if (BBCatID > 0)
                                 {
                                     ////Select from BBCatalog to get TotalChunckLoopCount, TotalChunckTransferCount, OriginalName(Path)
@@ -808,15 +808,15 @@ namespace VelreVel
 
                                     if (iLPathID > 0)
                                     {
-                                        command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(0));
+                                        command.Parameters.AddWithValue("@FileIndex", 0);
                                     }
                                     else if (sDirName.Trim().Length == 3)
                                     {
-                                        command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(2));
+                                        command.Parameters.AddWithValue("@FileIndex", 2);
                                     }
                                     else
                                     {
-                                        command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(sDirName.Trim().Length.ToString()));
+                                        command.Parameters.AddWithValue("@FileIndex", sDirName.Trim().Length);
                                     }
 
                                     command.Parameters.AddWithValue("@FileVersion", strVersion);
@@ -894,7 +894,7 @@ namespace VelreVel
                                     TotalChunckTransferCount = 0;
                                     BBOrigName = "";
 
-                                    BBCatID = Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]));
+                                    BBCatID = objDTtransfer.Rows[count]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]);
                                     if (BBCatID > 0)
                                     {
                                         ////Select from BBCatalog to get TotalChunckLoopCount, TotalChunckTransferCount, OriginalName(Path)

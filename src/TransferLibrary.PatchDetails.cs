@@ -614,7 +614,7 @@ namespace VelreVel
                     ActiveSQLTempDBConnString = strConnString;
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
-                        WriteLogFile("ST_GetPatchDetails(). --> sSQL : " + sSQL.ToString(), 0, 1);
+                        WriteLogFile("ST_GetPatchDetails(). --> sSQL : " + sSQL, 0, 1);
                         WriteLogFile("ST_GetPatchDetails(). --> ActiveSQLTempDBConnString : " + (string.IsNullOrEmpty(SQLPassword) ? ActiveSQLTempDBConnString : ActiveSQLTempDBConnString.Replace(SQLPassword, "****")), 0, 1);
                     }
                 }
@@ -624,7 +624,7 @@ namespace VelreVel
 
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
-                        WriteLogFile("ST_GetPatchDetails(). --> sSQL : " + sSQL.ToString(), 0, 1);
+                        WriteLogFile("ST_GetPatchDetails(). --> sSQL : " + sSQL, 0, 1);
                         WriteLogFile("ST_GetPatchDetails(). --> BatchDBPath : " + BatchDBPath.ToString(), 0, 1);
                         WriteLogFile("ST_GetPatchDetails(). --> BatchDBName : " + BatchDBName.ToString(), 0, 1);
                     }
@@ -656,7 +656,7 @@ namespace VelreVel
                     WriteBackupErrorinSessioninfo(sTrans_DBError);
                 }
                 WriteLogFile("Excp(ST_GetTransDetails()). Ex -- " + ex.Message.ToString(), 0, 1);
-                WriteLogFile("ST_GetPatchDetails(). --> sSQL : " + sSQL.ToString(), 3, 1);
+                WriteLogFile("ST_GetPatchDetails(). --> sSQL : " + sSQL, 3, 1);
                 WriteLogFile("ST_GetPatchDetails(). --> BatchDBPath : " + BatchDBPath.ToString(), 3, 1);
                 WriteLogFile("ST_GetPatchDetails(). --> BatchDBName : " + BatchDBName.ToString(), 3, 1);
                 if (strNpLog == "DB" || strNpLog == "DB-Trans")

@@ -643,7 +643,7 @@ namespace VelreVel
             long functionReturnValue = 0;
             if (Current <= Maximum && Maximum != 0)
             {
-                functionReturnValue = Convert.ToInt64((int)((Convert.ToDouble(Current) / Convert.ToDouble(Maximum)) * 100));
+                functionReturnValue = (int)((Convert.ToDouble(Current) / Convert.ToDouble(Maximum)) * 100);
             }
             return functionReturnValue;
         }
@@ -667,15 +667,15 @@ namespace VelreVel
             {
                 if ((dTransferRate > 1024 * 1024))
                 {
-                    return System.Convert.ToString(Math.Round((dTransferRate / (1024 * 1024)), 1) + " MBps");
+                    return Math.Round((dTransferRate / (1024 * 1024)), 1) + " MBps";
                 }
                 else if ((dTransferRate > 1000))
                 {
-                    return System.Convert.ToString(Math.Round((dTransferRate / 1024), 1) + " KBps");
+                    return Math.Round((dTransferRate / 1024), 1) + " KBps";
                 }
                 else
                 {
-                    return System.Convert.ToString(Math.Round(dTransferRate, 2) + " Bps");
+                    return Math.Round(dTransferRate, 2) + " Bps";
                 }
             }
 

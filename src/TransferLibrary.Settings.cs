@@ -882,7 +882,7 @@ namespace VelreVel
                     sDBError = sDBError + "Index #" + iC + "\\nError: " + Exception.Errors[iC].ToString() + "\\n";
                 }
                 DB_Error_String = sDBError;
-                WriteLogFile("Excp(DB_Execute_Query_Reader()). Ex. : " + DB_Error_String.ToString(), 0, DEBUG_LOG);
+                WriteLogFile("Excp(DB_Execute_Query_Reader()). Ex. : " + DB_Error_String, 0, DEBUG_LOG);
                 return null;
             }
             finally

@@ -223,7 +223,7 @@ namespace VelreVel
                 dbConn = "Provider=Microsoft.Jet.Oledb.4.0;Data Source=" + AppendBS(strDBPath) + strDBFile + "; Mode=16";
                 if (strNpLog == "True" || strNpLog == "Trans")
                 {
-                    WriteLogFile("GetData_MDB() --> dbConn : " + (dbConn.ToString()), 0, 1);
+                    WriteLogFile("GetData_MDB() --> dbConn : " + dbConn, 0, 1);
                     WriteLogFile("GetData_MDB() --> sSQL : " + (sSQL.ToString()), 0, 1);
                 }
 
@@ -349,7 +349,7 @@ namespace VelreVel
                         }
                         WriteLogFile("Excp(GetData_MDB()). Ex -- " + ex.Message.ToString(), 0, 1);
                         WriteLogFile("GetData_MDB(). --> Query : " + (sSQL.ToString()), 0, 1);
-                        WriteLogFile("GetData_MDB(). --> Connectionstring : " + (dbConn.ToString()), 0, 1);
+                        WriteLogFile("GetData_MDB(). --> Connectionstring : " + dbConn, 0, 1);
                         dtData = null;
                     }
                     break;
@@ -784,7 +784,7 @@ namespace VelreVel
                     WriteBackupErrorinSessioninfo(sTrans_DBError);
                 }
                 WriteLogFile("Excp(GetCatalogTempRecordsforBatch()). Ex -- " + ex.Message.ToString(), 0, 1);
-                WriteLogFile("GetCatalogTempRecordsforBatch() --> sQuery : " + sQuery.ToString(), 0, 1);
+                WriteLogFile("GetCatalogTempRecordsforBatch() --> sQuery : " + sQuery, 0, 1);
 
                 if (strNpLog == "DB" || strNpLog == "DB-Trans")
                 {
