@@ -17,7 +17,6 @@ namespace VelreVel
             long lngCatalogID = 0;
             SqlParameter CatalogIDParam = new SqlParameter();
             bool IsPluginExist = false;
-            bool blnStatus = false;
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling InsertPrimaryCatalogforTransBatch_SQL() => Begin.", 0, 0);
@@ -816,8 +815,7 @@ namespace VelreVel
                                 WriteLogFile("InsertPrimaryCatalogforTransBatch_SQL() => End.", 0, 0);
                                 WriteLogFile(" ", 0, 0);
                             }
-                            blnStatus = true;
-                            return blnStatus;
+                            return true;
                         }
                         if (strNpLog == "DB" || strNpLog == "DB-Trans")
                         {
@@ -827,8 +825,7 @@ namespace VelreVel
                             WriteLogFile("InsertPrimaryCatalogforTransBatch_SQL() => End.", 0, 0);
                             WriteLogFile(" ", 0, 0);
                         }
-                        blnStatus = false;
-                        return blnStatus;
+                        return false;
                     }
                     if (strNpLog == "DB" || strNpLog == "DB-Trans")
                     {
@@ -838,8 +835,7 @@ namespace VelreVel
                         WriteLogFile("InsertPrimaryCatalogforTransBatch_SQL() => End.", 0, 0);
                         WriteLogFile(" ", 0, 0);
                     }
-                    blnStatus = false;
-                    return blnStatus;                                        
+                    return false;                                        
                 }                
             }
             catch (Exception exCatSql6)
@@ -861,8 +857,7 @@ namespace VelreVel
                 WriteLogFile("InsertPrimaryCatalogforTransBatch_SQL() => End.", 0, 0);
                 WriteLogFile(" ", 0, 0);
             }
-            blnStatus = false;
-            return blnStatus;
+            return false;
         }
 
         private static string HideConnStringPassword(string sConnString)

@@ -52,7 +52,6 @@ namespace VelreVel
             string sDirName;
             int iLPathID;
             string sStore;
-            TransferLibrary objTransferLibrary;
 
             try
             {
@@ -902,9 +901,8 @@ namespace VelreVel
                                     }
 
                                     int iRowsAffect = 0;
-                                    objTransferLibrary = this;
 
-                                    lock (objTransferLibrary)
+                                    lock (this)
                                     {
                                         ////To set longer insert query execution timeout 
                                         command.CommandTimeout = intCommandTimeOut;

@@ -616,9 +616,7 @@ namespace VelreVel
                     WriteLogFile("GetFilePath(). --> Filepath : " + strIn, 0, 1);
                 }
 
-                System.IO.FileInfo fiFileInfo = new FileInfo(strIn);
-
-                return AppendBS(fiFileInfo.DirectoryName);
+                return AppendBS(new FileInfo(strIn).DirectoryName);
             }
             catch (Exception exp)
             {

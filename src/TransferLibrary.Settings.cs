@@ -788,10 +788,9 @@ namespace VelreVel
                 {
                     sDBError = sDBError + "Index #" + iC + "\\nSQLException: " + Exception.Errors[iC].ToString() + "\\n";
                 }
-                string strRecordNumber = "Error";
                 DB_Error_String = sDBError;
                 WriteLogFile("Excp(DB_Execute_Query_Scalar()). Ex. : " + Exception.Message.ToString(), 0, DEBUG_LOG);
-                return strRecordNumber;
+                return "Error";
             }
             finally
             {

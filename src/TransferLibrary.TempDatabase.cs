@@ -49,9 +49,8 @@ namespace VelreVel
 
                 using (System.Data.SqlClient.SqlConnection con = new System.Data.SqlClient.SqlConnection(gSQLConnectionString))
                 {
-                    string selectSQL = strQuery;
                     con.Open();
-                    using (System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(selectSQL, con))
+                    using (System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(strQuery, con))
                     {
                         try
                         {
