@@ -48,7 +48,7 @@ namespace VelreVel
         #endregion CommonFunctions
 
         #region Write Catalog Exception
-        private bool WriteException_MDB(string sConnString, long iSetID, string sExtension, string sFile, string sFileName, string sErrorMessage, long sErrorCode)
+        private bool WriteException_MDB(string sConnString, long iSetID, string sExtension, string sFile, string sFileName, string sErrorMessage, long lngErrorCode)
         {
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
@@ -70,7 +70,7 @@ namespace VelreVel
                         string sExten = string.Empty;
                         sExten = sExtension.Replace("/", "").Substring(0, 3);
 
-                        query = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) Values ('" + System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt") + "'," + SetID + ",?,?,?,?," + sErrorCode + ", 1)";
+                        query = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) Values ('" + System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt") + "'," + SetID + ",?,?,?,?," + lngErrorCode + ", 1)";
 
                         if (strNpLog == "True" || strNpLog == "Trans")
                         {
@@ -208,7 +208,7 @@ namespace VelreVel
         }
 
 
-        private bool WriteException_SQL(string sConnString, long iSetID, string sExtension, string sFile, string sFileName, string sErrorMessage, long sErrorCode)
+        private bool WriteException_SQL(string sConnString, long iSetID, string sExtension, string sFile, string sFileName, string sErrorMessage, long lngErrorCode)
         {
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
@@ -226,7 +226,7 @@ namespace VelreVel
                     string sExten = string.Empty;
                     sExten = sExtension.Replace("/", "").Substring(0, 3);
                                         
-                    query = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) Values ('" + System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt") + "'," + SetID + ",@Extension,@File,@Filename,@Exception," + sErrorCode + ", 1)";
+                    query = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) Values ('" + System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt") + "'," + SetID + ",@Extension,@File,@Filename,@Exception," + lngErrorCode + ", 1)";
                     
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {

@@ -528,8 +528,8 @@ namespace VelreVel
                             if (strNpLog == "DB" || strNpLog == "DB-Trans")
                             {
                                 swTransDB.Stop();
-                                string durationSwitch = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
-                                WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => swTransDB : " + durationSwitch, 0, 0);
+                                string sDuration = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
+                                WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => swTransDB : " + sDuration, 0, 0);
                                 WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => End.", 0, 0);
                                 WriteLogFile(" ", 0, 0);
                             }
@@ -545,8 +545,8 @@ namespace VelreVel
                             if (strNpLog == "DB" || strNpLog == "DB-Trans")
                             {
                                 swTransDB.Stop();
-                                string durationSwitch = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
-                                WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => swTransDB : " + durationSwitch, 0, 0);
+                                string sDuration = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
+                                WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => swTransDB : " + sDuration, 0, 0);
                                 WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => End.", 0, 0);
                                 WriteLogFile(" ", 0, 0);
                             }

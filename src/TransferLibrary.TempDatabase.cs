@@ -212,8 +212,8 @@ namespace VelreVel
             }
             DataTable dtData = null;
 
-            int iInside = 0;
-            int iInsideC = 0;
+            int iCnt = 0;
+            int iLockedCnt = 0;
 
             try
             {
@@ -254,10 +254,10 @@ namespace VelreVel
                             {
                                 if (ex.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
                                 {
-                                    if (iInside < MDB_RETRY_COUNT)
+                                    if (iCnt < MDB_RETRY_COUNT)
                                     {
                                         System.Threading.Thread.Sleep(MDB_DELAY);
-                                        iInside++;
+                                        iCnt++;
                                         goto retrymdb;
                                     }
                                     else
@@ -267,10 +267,10 @@ namespace VelreVel
                                 }
                                 else if (ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                 {
-                                    if (iInsideC < MDB_RETRY_COUNT)
+                                    if (iLockedCnt < MDB_RETRY_COUNT)
                                     {
                                         System.Threading.Thread.Sleep(MDB_DELAY);
-                                        iInsideC++;
+                                        iLockedCnt++;
                                         continue;
                                     }
                                     else
@@ -326,10 +326,10 @@ namespace VelreVel
                 {
                     if (ex.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
                     {
-                        if (iInside < MDB_RETRY_COUNT)
+                        if (iCnt < MDB_RETRY_COUNT)
                         {
                             System.Threading.Thread.Sleep(MDB_DELAY);
-                            iInside++;
+                            iCnt++;
                             continue;
                         }
                         else
