@@ -12,7 +12,6 @@ using System.Data;
 using System.Runtime.InteropServices;
 using Directory = System.IO.Directory;
 using File = System.IO.File;
-using File1 = System.IO.File;
 using System.Runtime.CompilerServices;
 using System.Data.SqlTypes;
 namespace VelreVel
