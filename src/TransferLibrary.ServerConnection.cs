@@ -37,7 +37,7 @@ namespace VelreVel
 		public string SR_TempDBLocation = "";
 		public string SR_TempDBName = "";
 		private int intConnectAttempt = -1;
-		private RBSysLibNet82.cCryptoSys LibObj = new cCryptoSys();
+		private RBSysLibNet82.cCryptoSys objCryptoSys = new cCryptoSys();
 		private int gFTPTimeout = 60;
 		private bool gbForcePassive = true;        //-- This specifies if FTP server doesnt allow passive ftp
 		public string strTransferStatus = "Ready";
@@ -335,7 +335,7 @@ namespace VelreVel
             {
                 WriteLogFile("Calling ConnectToServer().", 0, 1);
             }
-			long longenykey;
+			long lngEncrypKey;
 			long orgEncrypKey;
 
 			bool bSuccess = false;
@@ -611,12 +611,12 @@ namespace VelreVel
 								if (itPosKey == -1)
 								    try
 								    {
-								        string decriptedWelcomMess =
+								        string asciiWelcomMess =
 								            (Encoding.ASCII.GetString(Encoding.UTF8.GetBytes(welcomMess)));
 								        itPosKey =
-								            Convert.ToInt32(decriptedWelcomMess.Substring(
-								                decriptedWelcomMess.LastIndexOf("??") + 2,
-								                decriptedWelcomMess.Length - decriptedWelcomMess.LastIndexOf("??") - 2));
+								            Convert.ToInt32(asciiWelcomMess.Substring(
+								                asciiWelcomMess.LastIndexOf("??") + 2,
+								                asciiWelcomMess.Length - asciiWelcomMess.LastIndexOf("??") - 2));
 								    }
 								    catch
 								    {
@@ -638,29 +638,29 @@ namespace VelreVel
 								    }
 								    if (String.IsNullOrEmpty(strVal))
 								    {
-								        string decriptedWelcomMess =
+								        string asciiWelcomMess =
 								            (Encoding.ASCII.GetString(Encoding.UTF8.GetBytes(welcomMess)));
 								        strVal =
-								            decriptedWelcomMess.Substring(decriptedWelcomMess.LastIndexOf("??") + 2,
-								                decriptedWelcomMess.Length - decriptedWelcomMess.LastIndexOf("??") - 2);
+								            asciiWelcomMess.Substring(asciiWelcomMess.LastIndexOf("??") + 2,
+								                asciiWelcomMess.Length - asciiWelcomMess.LastIndexOf("??") - 2);
 								    }
 									if (strNpLog == "True" || strNpLog == "Trans")
 									{
 										WriteLogFile("ConnectToServer(). --> strVal : " + strVal.ToString(), 0, 1);
 									}
-									longenykey = Convert.ToInt64(strVal);
+									lngEncrypKey = Convert.ToInt64(strVal);
 									if (strNpLog == "True" || strNpLog == "Trans")
 									{
-										WriteLogFile("ConnectToServer(). --> encrypKey : " + longenykey.ToString(), 0, 1);
+										WriteLogFile("ConnectToServer(). --> encrypKey : " + lngEncrypKey.ToString(), 0, 1);
 									}
-									orgEncrypKey = longenykey / 13;
+									orgEncrypKey = lngEncrypKey / 13;
 									if (strNpLog == "True" || strNpLog == "Trans")
 									{
 										WriteLogFile("ConnectToServer(). --> orgEncrypKey : " + orgEncrypKey.ToString(), 0, 1);
 									}
 									//- To know the actual encrypted value can be written to a long variable
 									//- This long value has to be divided by 13 to get the valid encrpted key
-									sEncryptedName = LibObj.stringEncrypt(tempEmail, Convert.ToString(orgEncrypKey));
+									sEncryptedName = objCryptoSys.stringEncrypt(tempEmail, Convert.ToString(orgEncrypKey));
 									if (bWKey == true)
 									{
 										if ((!string.IsNullOrEmpty(gTokenString)))
@@ -679,7 +679,7 @@ namespace VelreVel
 									{
 										WriteLogFile("ConnectToServer(). --> sEncryptedName : " + sEncryptedName.ToString(), 0, 1);
 									}
-									sEncryptedPass = LibObj.stringEncrypt(tempPwd, Convert.ToString(orgEncrypKey));
+									sEncryptedPass = objCryptoSys.stringEncrypt(tempPwd, Convert.ToString(orgEncrypKey));
 									if (strNpLog == "True" || strNpLog == "Trans")
 									{
 										WriteLogFile("ConnectToServer(). --> sEncryptedPass : ********", 0, 1);
@@ -695,12 +695,12 @@ namespace VelreVel
 									if (itPosKey == -1)
 									    try
 									    {
-									        string decriptedWelcomMess =
+									        string asciiWelcomMess =
 									            (Encoding.ASCII.GetString(Encoding.UTF8.GetBytes(welcomMess)));
 									        itPosKey =
-									            Convert.ToInt32(decriptedWelcomMess.Substring(
-									                decriptedWelcomMess.LastIndexOf("??") + 2,
-									                decriptedWelcomMess.Length - decriptedWelcomMess.LastIndexOf("??") - 2));
+									            Convert.ToInt32(asciiWelcomMess.Substring(
+									                asciiWelcomMess.LastIndexOf("??") + 2,
+									                asciiWelcomMess.Length - asciiWelcomMess.LastIndexOf("??") - 2));
 									    }
 									    catch
 									    {
@@ -709,9 +709,9 @@ namespace VelreVel
 									if (itPosKey >= 0)
 									{
 										strVal = welcomMess.Substring(itPosKey + 1, welcomMess.Length - itPosKey - 3);
-										longenykey = Convert.ToInt64(strVal);
-										orgEncrypKey = longenykey / 13;
-										tempEmail = LibObj.stringEncrypt(tempEmail, Convert.ToString(orgEncrypKey));
+										lngEncrypKey = Convert.ToInt64(strVal);
+										orgEncrypKey = lngEncrypKey / 13;
+										tempEmail = objCryptoSys.stringEncrypt(tempEmail, Convert.ToString(orgEncrypKey));
 										if (bWKey == true)
 										{
 											if ((!string.IsNullOrEmpty(gTokenString)))
@@ -730,7 +730,7 @@ namespace VelreVel
 										{
 											WriteLogFile("ConnectToServer(). --> sFinalLogin : " + tempEmail.ToString(), 0, 1);
 										}
-										tempPwd = LibObj.stringEncrypt(tempPwd, Convert.ToString(orgEncrypKey));
+										tempPwd = objCryptoSys.stringEncrypt(tempPwd, Convert.ToString(orgEncrypKey));
 										if (strNpLog == "True" || strNpLog == "Trans")
 										{
 											WriteLogFile("ConnectToServer(). --> sFinalPassword : ********", 0, 1);
