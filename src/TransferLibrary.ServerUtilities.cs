@@ -147,7 +147,7 @@ namespace VelreVel
                         WriteLogFile("RW_ConnectFTP() --> AccountGroup : " + AccountGroup, 0, 1);
                     }
                     String strURL = null;
-                    String strFTPPort = null;
+                    String strPort = null;
                     String strTempServer;
                     String strNextServer;
                     String[] TempServerAddrArray;
@@ -172,26 +172,26 @@ namespace VelreVel
                                 if (TempServerAddrArray.Length > 0)
                                 {
                                     strURL = TempServerAddrArray.GetValue(0).ToString();
-                                    strFTPPort = TempServerAddrArray.GetValue(1).ToString();
+                                    strPort = TempServerAddrArray.GetValue(1).ToString();
                                 }
                             }
                             else
                             {
                                 strURL = strTempServer;
                                 
-                                strFTPPort = this.strFTPPort;
+                                strPort = this.strFTPPort;
                             }
                         }
                         else
                         {
                             strURL = strTempServer;
-                            strFTPPort = this.strFTPPort;
+                            strPort = this.strFTPPort;
                         }
                         if (strNpLog == "True" || strNpLog == "Trans")
                         {
                             WriteLogFile("RW_ConnectFTP() --> strURL : " + strURL, 0, 1);
                             WriteLogFile("RW_ConnectFTP --> Connecting to Server, Address : "
-                           + strURL + " ,Port : " + strFTPPort, 0, 1);
+                           + strURL + " ,Port : " + strPort, 0, 1);
                         }
                         if (this.BackupProgressStatus == "Cancel")
                         {
@@ -249,7 +249,7 @@ namespace VelreVel
                                 System.Threading.Thread.Sleep(500);
                             }
                         }
-                        bChk = ConnectToServer(strURL, Convert.ToInt32(strFTPPort), ref bValidConn);
+                        bChk = ConnectToServer(strURL, Convert.ToInt32(strPort), ref bValidConn);
                         WriteLogFile("RW_ConnectFTP() --> Connected to server, Result : " + bChk.ToString(), 2, 1);
                         WriteLogFile("RW_ConnectFTP() --> Connected to server, Result : " + bChk.ToString(), 2, 0);
                         if (!bChk)
@@ -390,8 +390,8 @@ namespace VelreVel
             {
             }
 
-            TransferLibrary.INIFile XFile = new TransferLibrary.INIFile(strFileINI);
-            XFile.IniWriteValue("Database", "Status", "Started");
+            TransferLibrary.INIFile DatabaseIni = new TransferLibrary.INIFile(strFileINI);
+            DatabaseIni.IniWriteValue("Database", "Status", "Started");
 
             sFTPDirectory = "/";
             TC_DownloadFileinServer("", strFileINI_SrvTrack, (AppendBS(MDBPath) + strFileINI_SrvTrack));
@@ -407,15 +407,15 @@ namespace VelreVel
                 strLatestMDBBakup = strLatestMDBBakup.Replace(strSltFolder + "/", "");
                 string strDRTime = "";
                 strDRTime = ServerFile.IniReadValue("DR", "LastUpdated");
-                XFile.IniWriteValue("Database", "Status", "Running");
-                XFile.IniWriteValue("Database", "LatestTime", strDRTime);
-                XFile.IniWriteValue("Database", "LatestFolder", strSltFolder);
-                XFile.IniWriteValue("Database", "LatestMDB", strLatestMDBBakup);
+                DatabaseIni.IniWriteValue("Database", "Status", "Running");
+                DatabaseIni.IniWriteValue("Database", "LatestTime", strDRTime);
+                DatabaseIni.IniWriteValue("Database", "LatestFolder", strSltFolder);
+                DatabaseIni.IniWriteValue("Database", "LatestMDB", strLatestMDBBakup);
                 try
                 {
                     long llDB = 0;
                     llDB = sync_GetFilesizeinServer(strSltFolder, strLatestMDBBakup);
-                    XFile.IniWriteValue("Database", "FileSize", llDB.ToString());
+                    DatabaseIni.IniWriteValue("Database", "FileSize", llDB.ToString());
                 }
                 catch
                 {
@@ -502,15 +502,15 @@ namespace VelreVel
                                                 LatestServerTime = LatestFileTime;
                                                 strSltFolder = leItem.Name;
                                                 strLatestMDBBakup = leItem1.Name;
-                                                XFile.IniWriteValue("Database", "Status", "Running");
-                                                XFile.IniWriteValue("Database", "LatestTime", LatestServerTime.ToString());
-                                                XFile.IniWriteValue("Database", "LatestFolder", leItem.Name.ToString());
-                                                XFile.IniWriteValue("Database", "LatestMDB", leItem1.Name.ToString());
+                                                DatabaseIni.IniWriteValue("Database", "Status", "Running");
+                                                DatabaseIni.IniWriteValue("Database", "LatestTime", LatestServerTime.ToString());
+                                                DatabaseIni.IniWriteValue("Database", "LatestFolder", leItem.Name.ToString());
+                                                DatabaseIni.IniWriteValue("Database", "LatestMDB", leItem1.Name.ToString());
                                                 try
                                                 {
                                                     long llDB = 0;
                                                     llDB = sync_GetFilesizeinServer(leItem.Name.ToString(), leItem1.Name.ToString());
-                                                    XFile.IniWriteValue("Database", "FileSize", llDB.ToString());
+                                                    DatabaseIni.IniWriteValue("Database", "FileSize", llDB.ToString());
                                                 }
                                                 catch
                                                 {
@@ -575,15 +575,15 @@ namespace VelreVel
                                                 LatestServerTime = LatestFileTime;
                                                 strSltFolder = leItem.Name;
                                                 strLatestMDBBakup = leItem1.Name;
-                                                XFile.IniWriteValue("Database", "Status", "Running");
-                                                XFile.IniWriteValue("Database", "LatestTime", LatestServerTime.ToString());
-                                                XFile.IniWriteValue("Database", "LatestFolder", leItem.Name.ToString());
-                                                XFile.IniWriteValue("Database", "LatestMDB", leItem1.Name.ToString());
+                                                DatabaseIni.IniWriteValue("Database", "Status", "Running");
+                                                DatabaseIni.IniWriteValue("Database", "LatestTime", LatestServerTime.ToString());
+                                                DatabaseIni.IniWriteValue("Database", "LatestFolder", leItem.Name.ToString());
+                                                DatabaseIni.IniWriteValue("Database", "LatestMDB", leItem1.Name.ToString());
                                                 try
                                                 {
                                                     long llDB = 0;
                                                     llDB = sync_GetFilesizeinServer(leItem.Name.ToString(), leItem1.Name.ToString());
-                                                    XFile.IniWriteValue("Database", "FileSize", llDB.ToString());
+                                                    DatabaseIni.IniWriteValue("Database", "FileSize", llDB.ToString());
                                                 }
                                                 catch
                                                 {
@@ -612,12 +612,12 @@ namespace VelreVel
             }
             if (strSltFolder == null)
             {
-                XFile.IniWriteValue("Database", "Status", "Error");
+                DatabaseIni.IniWriteValue("Database", "Status", "Error");
                 WriteLogFile("No Catalog found on the Server", 0, 1);
             }
             else
             {
-                XFile.IniWriteValue("Database", "Status", "Completed");
+                DatabaseIni.IniWriteValue("Database", "Status", "Completed");
             }
 
             return strSltFolder;
