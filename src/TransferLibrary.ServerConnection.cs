@@ -861,7 +861,7 @@ namespace VelreVel
 				{
 					if (vntCommand.Length == 3)
 					{
-						strResult = vntCommand[2].ToString().Trim();
+						strResult = vntCommand[2].Trim();
 					}
 				}
 			}

@@ -307,7 +307,7 @@ namespace VelreVel
                         }
                         else
                         {
-                            if (((ArrayList)lstEntriesNew).Count == 0)
+                            if (lstEntriesNew.Count == 0)
                             {
                                 if (SambaRetryCNT <= SambaRetry)
                                 {
@@ -381,7 +381,7 @@ namespace VelreVel
                         }
                         else
                         {
-                            if (((ArrayList)lstEntriesNew).Count == 0)
+                            if (lstEntriesNew.Count == 0)
                             {
                                 if (SambaRetryCNT <= SambaRetry)
                                 {
@@ -437,7 +437,7 @@ namespace VelreVel
                         bsNewSambaDR = true;
                     }
                 }// End If
-                if (((ArrayList)lstEntries).Count > 0)
+                if (lstEntries.Count > 0)
                 {
                     foreach (ListEntry lEntry in lstEntries)
                     {
@@ -1007,7 +1007,7 @@ namespace VelreVel
                         return false;
                     }
                 }
-                if (lngFileSize > (long)0 && PrepSize == lngFileSize)
+                if (lngFileSize > 0 && PrepSize == lngFileSize)
                 {
                     return true;
                 }

@@ -29,7 +29,7 @@ namespace Dart.PowerTCP.Ftp
         public string TimeStamp { get; set; }
     }
 
-    /// <summary>The entries of a listing (ListEntry items). An ArrayList, as the callers cast it to one.</summary>
+    /// <summary>The entries of a listing (ListEntry items), an ArrayList.</summary>
     public class Listing : ArrayList { }
 
     /// <summary>Bytes that went over the control connection; Sent tells the direction.</summary>
