@@ -466,9 +466,8 @@ namespace VelreVel
 			{
 				ftpClnt.Invoke(FtpCommand.MakeDirectory, dirname);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				string strError = ex.Message;
 			}
 		}
 		private bool VerifyServerOld(string sFileName)
@@ -484,8 +483,7 @@ namespace VelreVel
 			}
 			catch (Exception ex)
 			{
-				string strError = ex.Message;
-				WriteLogFile("Excp(VerifyServer()). -- Ex : " + strError, 0);
+				WriteLogFile("Excp(VerifyServer()). -- Ex : " + ex.Message, 0);
 				WriteLogFile("VerifyServer(). --> sFileName : " + sFileName, 0);
 				return true;
 			}
@@ -514,8 +512,7 @@ namespace VelreVel
 			catch (Exception ex)
 			{
 				VerifyServerSize = 0;
-				string strError = ex.Message;
-				WriteLogFile("Excp(VerifyServer()). -- Ex : " + strError, 0);
+				WriteLogFile("Excp(VerifyServer()). -- Ex : " + ex.Message, 0);
 				WriteLogFile("VerifyServer(). --> sFileName : " + sFileName, 0);
 				return VerifyServerSize;
 			}
@@ -543,9 +540,8 @@ namespace VelreVel
 			{
 				ftpClnt.AbortTransfer();
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				string strError = ex.Message;
 				WriteLogFile("Excp(AbortTransfer()). Ex : " + sFTPError, 0);
 			}
 
@@ -556,9 +552,8 @@ namespace VelreVel
 			{
 				ftpClnt.Abort();
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				string strError = ex.Message;
 			}
 		}
 		private static string GetFilename(string Path)

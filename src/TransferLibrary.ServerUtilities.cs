@@ -413,9 +413,7 @@ namespace VelreVel
                 DatabaseIni.IniWriteValue("Database", "LatestMDB", strLatestMDBBakup);
                 try
                 {
-                    long llDB = 0;
-                    llDB = sync_GetFilesizeinServer(strSltFolder, strLatestMDBBakup);
-                    DatabaseIni.IniWriteValue("Database", "FileSize", llDB.ToString());
+                    DatabaseIni.IniWriteValue("Database", "FileSize", sync_GetFilesizeinServer(strSltFolder, strLatestMDBBakup).ToString());
                 }
                 catch
                 {
@@ -508,9 +506,7 @@ namespace VelreVel
                                                 DatabaseIni.IniWriteValue("Database", "LatestMDB", leItem1.Name.ToString());
                                                 try
                                                 {
-                                                    long llDB = 0;
-                                                    llDB = sync_GetFilesizeinServer(leItem.Name.ToString(), leItem1.Name.ToString());
-                                                    DatabaseIni.IniWriteValue("Database", "FileSize", llDB.ToString());
+                                                    DatabaseIni.IniWriteValue("Database", "FileSize", sync_GetFilesizeinServer(leItem.Name.ToString(), leItem1.Name.ToString()).ToString());
                                                 }
                                                 catch
                                                 {
@@ -581,9 +577,7 @@ namespace VelreVel
                                                 DatabaseIni.IniWriteValue("Database", "LatestMDB", leItem1.Name.ToString());
                                                 try
                                                 {
-                                                    long llDB = 0;
-                                                    llDB = sync_GetFilesizeinServer(leItem.Name.ToString(), leItem1.Name.ToString());
-                                                    DatabaseIni.IniWriteValue("Database", "FileSize", llDB.ToString());
+                                                    DatabaseIni.IniWriteValue("Database", "FileSize", sync_GetFilesizeinServer(leItem.Name.ToString(), leItem1.Name.ToString()).ToString());
                                                 }
                                                 catch
                                                 {
