@@ -1,5 +1,5 @@
 // Stand-in for rbTransfer.exe, the backup client's older transfer program, which the transfer library
-// starts to send a file again (RetryIntegrityFailedFileswithOldClient, src/TransferLib/TransferLibrary.cs).
+// starts to send a file again (RetryIntegrityFailedFileswithOldClient, src/TransferLibrary.IntegrityRetry.cs).
 // The library passes no arguments: it writes BCTransfer.ini in MDBPath and starts "rbTransfer.exe" from
 // the caller's current directory, so this program reads BCTransfer.ini in its working directory, through the
 // library's own INIFile and the FTP client the library uses (VelreVel.dll and VelreVel.Stubs.dll beside it).
