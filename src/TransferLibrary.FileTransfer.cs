@@ -282,7 +282,7 @@ namespace VelreVel
                 {
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
-                        WriteLogFile("FileTransfer() S3 Start: " + sOrgFilename.ToString(), 0, 1);
+                        WriteLogFile("FileTransfer() S3 Start: " + sOrgFilename, 0, 1);
                     }
 
                     rbTransferPlugins.rbTransferPlugin.ClientVersion = strVersion; ;
@@ -310,21 +310,21 @@ namespace VelreVel
                             //Stored Notification
                             if (IsWasabiTransfer)
                             {
-                                WriteLogFile("STORED SIZE: " + sOrgFilename.ToString() + " - (Comp.Size: " + lngTraPrepSize.ToString()
+                                WriteLogFile("STORED SIZE: " + sOrgFilename + " - (Comp.Size: " + lngTraPrepSize.ToString()
                                     + " Bytes) To Wasabi", 2, 0);
 
                                 //Verified Notification
-                                WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFilename.ToString() + " - (Orig.Size: " + lngTraOrigSize.ToString()
+                                WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFilename + " - (Orig.Size: " + lngTraOrigSize.ToString()
                                     + " Bytes) To Wasabi", 1, 0);
                             }
                             else
                             {
                                 //Stored Notification
-                                WriteLogFile("STORED SIZE: " + sOrgFilename.ToString() + " - (Comp.Size: " + lngTraPrepSize.ToString()
+                                WriteLogFile("STORED SIZE: " + sOrgFilename + " - (Comp.Size: " + lngTraPrepSize.ToString()
                                     + " Bytes) To Amazon S3", 2, 0);
 
                                 //Verified Notification
-                                WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFilename.ToString() + " - (Orig.Size: " + lngTraOrigSize.ToString()
+                                WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFilename + " - (Orig.Size: " + lngTraOrigSize.ToString()
                                     + " Bytes) To Amazon S3", 1, 0);
                             }
                         }
@@ -341,7 +341,7 @@ namespace VelreVel
 
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
-                        WriteLogFile("FileTransfer() S3 End: " + sOrgFilename.ToString(), 0, 1);
+                        WriteLogFile("FileTransfer() S3 End: " + sOrgFilename, 0, 1);
                     }
                 }
 
@@ -350,7 +350,7 @@ namespace VelreVel
                 {
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
-                        WriteLogFile("FileTransfer() Google Start: " + sOrgFilename.ToString(), 0, 1);
+                        WriteLogFile("FileTransfer() Google Start: " + sOrgFilename, 0, 1);
                     }
 
                     rbTransferPlugins.rbTransferPlugin.ClientVersion = strVersion; ;
@@ -377,11 +377,11 @@ namespace VelreVel
                         if (!string.IsNullOrEmpty(GoogleDriveFileID))
                         {
                             //Stored Notification
-                            WriteLogFile("STORED SIZE: " + sOrgFilename.ToString() + " - (Comp.Size: " + lngTraPrepSize.ToString()
+                            WriteLogFile("STORED SIZE: " + sOrgFilename + " - (Comp.Size: " + lngTraPrepSize.ToString()
                                 + " Bytes) To Google Drive", 2, 0);
 
                             //Verified Notification
-                            WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFilename.ToString() + " - (Orig.Size: " + lngTraOrigSize.ToString()
+                            WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFilename + " - (Orig.Size: " + lngTraOrigSize.ToString()
                                 + " Bytes) To Google Drive", 1, 0);
                         }
 
@@ -397,7 +397,7 @@ namespace VelreVel
 
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
-                        WriteLogFile("FileTransfer() Google End: " + sOrgFilename.ToString(), 0, 1);
+                        WriteLogFile("FileTransfer() Google End: " + sOrgFilename, 0, 1);
                     }
                 }
 
@@ -691,7 +691,7 @@ namespace VelreVel
 
                             WriteLogFile("RCDProcess(). --> RCDID : " + RecID, 3, 1);
 
-                            ini.IniWriteValue("Session", "RcdID", RecID.ToString());
+                            ini.IniWriteValue("Session", "RcdID", RecID);
                         }
                     }
                 }

@@ -205,7 +205,7 @@ namespace VelreVel
                         WriteLogFile("ConnectHSFTP() --> While Begin()", 3);
                         if (strTempServer != null && strTempServer != "")
                         {
-                            if (strTempServer.ToString().ToString().IndexOf(":") > 0)
+                            if (strTempServer.IndexOf(":") > 0)
                             {
                                 arrSrvStr = strTempServer.Split(':');
                                 if (arrSrvStr.Length != 0)
@@ -466,14 +466,14 @@ namespace VelreVel
                         catch (Exception ex)
                         {
                             WriteLogFile("Excp(TransferFiletoServer()).. Ex -- " + ex.Message.ToString(), 0);
-                            WriteLogFile("TransferFiletoServer(). File : " + sFile.ToString(), 0);
+                            WriteLogFile("TransferFiletoServer(). File : " + sFile, 0);
                             return false;
                         }
                     }
                     else
                     {
                         WriteLogFile("TransferFiletoServer(). --> Re-try failed.", 0);
-                        WriteLogFile("TransferFiletoServer(). File : " + sFile.ToString(), 0);
+                        WriteLogFile("TransferFiletoServer(). File : " + sFile, 0);
                         return false;
                     }
 
@@ -519,7 +519,7 @@ namespace VelreVel
                 else
                 {
                     WriteLogFile("TransferFiletoServer(). --> Re-try failed.", 0);
-                    WriteLogFile("TransferFiletoServer(). File : " + sFile.ToString(), 0);
+                    WriteLogFile("TransferFiletoServer(). File : " + sFile, 0);
                     return false;
                 }
             }

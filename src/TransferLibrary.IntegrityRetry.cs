@@ -35,12 +35,12 @@ namespace VelreVel
                 {
                     if (mlngFileRetryCNT > mlngFTPFileRetry)
                     {
-                        WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 3, 1);
+                        WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 3, 1);
                         return false;
                     }
                     else
                     {
-                        WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 3, 1);
+                        WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 3, 1);
                     }
                 }
 
@@ -162,7 +162,7 @@ namespace VelreVel
                     else
                     {
                         WriteLogFile("RetryIntegrityFailedFiles(). --> Re-try failed.", 0, 1);
-                        WriteLogFile("RetryIntegrityFailedFiles(). File : " + sFile.ToString(), 0, 1);
+                        WriteLogFile("RetryIntegrityFailedFiles(). File : " + sFile, 0, 1);
                     }
                 }
             }
@@ -205,11 +205,11 @@ namespace VelreVel
                         {
                             if (mlngFileRetryCNT > mlngFTPFileRetry)
                             {
-                                WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 3, 0);
+                                WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 3, 0);
                             }
                             else
                             {
-                                WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 3, 0);
+                                WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 3, 0);
                             }
                         }
                     }
@@ -247,14 +247,14 @@ namespace VelreVel
                         {
                             if (mlngFileRetryCNT > mlngFTPFileRetry)
                             {
-                                WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 0, 0);
+                                WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 0, 0);
                             }
                             else
                             {
-                                WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 0, 0);
+                                WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 0, 0);
                             }
 
-                            WriteLogFile("FILE NOT TRANSFERRED. FILE NAME = " + sOrgFilename.ToString() + " REASON: " + ex.ToString(), 0, 0);
+                            WriteLogFile("FILE NOT TRANSFERRED. FILE NAME = " + sOrgFilename + " REASON: " + ex.ToString(), 0, 0);
                         }
                     }
                 }
@@ -316,9 +316,9 @@ namespace VelreVel
                 Bcstartini.IniWriteValue("Backup", "username", sUsername.ToString());
                 Bcstartini.IniWriteValue("Backup", "password", sPassword.ToString());
                 Bcstartini.IniWriteValue("Backup", "accountgroup", sAccount.ToString());
-                Bcstartini.IniWriteValue("Backup", "filename", sFile.ToString());
-                Bcstartini.IniWriteValue("Backup", "extension", sSubFolder.ToString());
-                Bcstartini.IniWriteValue("Backup", "storename", sDestFileName.ToString());
+                Bcstartini.IniWriteValue("Backup", "filename", sFile);
+                Bcstartini.IniWriteValue("Backup", "extension", sSubFolder);
+                Bcstartini.IniWriteValue("Backup", "storename", sDestFileName);
                 Bcstartini.IniWriteValue("Backup", "filesize", lngTraPrepSize.ToString());
                 Bcstartini.IniWriteValue("Backup", "rcdid", ST_LoginRcdID.ToString());
 

@@ -49,12 +49,12 @@ namespace VelreVel
                 {
                     if (mlngFileRetryCNT > mlngFTPFileRetry)
                     {
-                        WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 3, 1);
+                        WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 3, 1);
                         return false;
                     }
                     else
                     {
-                        WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 3, 1);
+                        WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 3, 1);
                     }
 
                 }
@@ -127,9 +127,9 @@ namespace VelreVel
                         oApp.IniWriteValue("Backup", "username", sUsername.ToString());
                         oApp.IniWriteValue("Backup", "password", sPassword.ToString());
                         oApp.IniWriteValue("Backup", "accountgroup", sAccount.ToString());
-                        oApp.IniWriteValue("Backup", "filename", sFile.ToString());
-                        oApp.IniWriteValue("Backup", "extension", sSubFolder.ToString());
-                        oApp.IniWriteValue("Backup", "storename", sDestFileName.ToString());
+                        oApp.IniWriteValue("Backup", "filename", sFile);
+                        oApp.IniWriteValue("Backup", "extension", sSubFolder);
+                        oApp.IniWriteValue("Backup", "storename", sDestFileName);
                         oApp.IniWriteValue("Backup", "filesize", lngTraPrepSize.ToString());
                         oApp.IniWriteValue("Backup", "rcdid", ST_LoginRcdID.ToString());
 
@@ -298,9 +298,9 @@ namespace VelreVel
                             oApp.IniWriteValue("Backup", "username", sUsername.ToString());
                             oApp.IniWriteValue("Backup", "password", sPassword.ToString());
                             oApp.IniWriteValue("Backup", "accountgroup", sAccount.ToString());
-                            oApp.IniWriteValue("Backup", "filename", sFile.ToString());
-                            oApp.IniWriteValue("Backup", "extension", sSubFolder.ToString());
-                            oApp.IniWriteValue("Backup", "storename", sDestFileName.ToString());
+                            oApp.IniWriteValue("Backup", "filename", sFile);
+                            oApp.IniWriteValue("Backup", "extension", sSubFolder);
+                            oApp.IniWriteValue("Backup", "storename", sDestFileName);
                             oApp.IniWriteValue("Backup", "filesize", lngTraPrepSize.ToString());
                             oApp.IniWriteValue("Backup", "rcdid", ST_LoginRcdID.ToString());
 
@@ -458,11 +458,11 @@ namespace VelreVel
                     {
                         if (mlngFileRetryCNT > mlngFTPFileRetry)
                         {
-                            WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 3, 0);
+                            WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 3, 0);
                         }
                         else
                         {
-                            WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 3, 0);
+                            WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 3, 0);
                         }
                     }
                 }
@@ -498,13 +498,13 @@ namespace VelreVel
                     {
                         if (mlngFileRetryCNT > mlngFTPFileRetry)
                         {
-                            WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 0, 0);
+                            WriteLogFile("Retry Transfer: " + mlngFTPFileRetry + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 0, 0);
                         }
                         else
                         {
-                            WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename.ToString(), 0, 0);
+                            WriteLogFile("Retry Transfer: " + mlngFileRetryCNT + " out of " + mlngFTPFileRetry + "  for File = " + sOrgFilename, 0, 0);
                         }
-                        WriteLogFile("FILE NOT TRANSFERRED. FILE NAME = " + sOrgFilename.ToString() + " REASON: " + e1.ToString(), 0, 0);
+                        WriteLogFile("FILE NOT TRANSFERRED. FILE NAME = " + sOrgFilename + " REASON: " + e1.ToString(), 0, 0);
 
 
                     }

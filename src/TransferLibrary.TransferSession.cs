@@ -134,7 +134,7 @@ namespace VelreVel
                             {
                                 ST_LoginRcdID = sRCDID;
                                 WriteLogFile("RCDProcess(). --> RCDID : " + sRCDID, 3, 1);
-                                ini.IniWriteValue("Session", "RcdID", sRCDID.ToString());
+                                ini.IniWriteValue("Session", "RcdID", sRCDID);
                             }
                         }
                     }
@@ -188,7 +188,7 @@ namespace VelreVel
                             lngID = (Convert.ToInt32(objDTtransfer.Rows[i]["ID"].ToString()));
                             lngOrigSize = (Convert.ToInt64(objDTtransfer.Rows[i]["OrigSize"].ToString()));
                             lngPrepSize = (Convert.ToInt64(objDTtransfer.Rows[i]["PrepSize"].ToString()));
-                            sorgFilePath = Convert.ToString(objDTtransfer.Rows[i]["Filename"].ToString());
+                            sorgFilePath = objDTtransfer.Rows[i]["Filename"].ToString();
 
                             if (string.IsNullOrEmpty(objDTtransfer.Rows[i]["BBOrigName"].ToString()))
                             {
@@ -196,7 +196,7 @@ namespace VelreVel
                             }
                             else
                             {
-                                sBBOrigName = (Convert.ToString(objDTtransfer.Rows[i]["BBOrigName"].ToString()));
+                                sBBOrigName = objDTtransfer.Rows[i]["BBOrigName"].ToString();
                             }
 
                             if (string.IsNullOrEmpty(objDTtransfer.Rows[i]["BBCatID"].ToString()))
@@ -208,17 +208,17 @@ namespace VelreVel
                                 lngBBCatID = (Convert.ToInt64(objDTtransfer.Rows[i]["BBCatID"].ToString()));
                             }
 
-                            sProcessStage = (Convert.ToString(objDTtransfer.Rows[i]["ProcessStage"].ToString()));
+                            sProcessStage = objDTtransfer.Rows[i]["ProcessStage"].ToString();
                             lngLPathID = (Convert.ToInt64(objDTtransfer.Rows[i]["LPathID"].ToString()));
-                            sFilePathforBitBackup = (Convert.ToString(objDTtransfer.Rows[i]["Filename"].ToString()));
-                            strExtension = (Convert.ToString(objDTtransfer.Rows[i]["Extension"].ToString()));
+                            sFilePathforBitBackup = objDTtransfer.Rows[i]["Filename"].ToString();
+                            strExtension = objDTtransfer.Rows[i]["Extension"].ToString();
 
                             WriteLogFile("StartTransfer(). --> sProcessStage : " + sProcessStage, 0, 1);
                             WriteLogFile("StartTransfer(). --> objDTtransfer.Rows.Count : " + objDTtransfer.Rows.Count, 0, 1);
 
-                            WriteLogFile("StartTransfer(). --> sSourcePath : " + sSourcePath.ToString() + " (FileID : " + lngID.ToString() + ")", 0, 1);
+                            WriteLogFile("StartTransfer(). --> sSourcePath : " + sSourcePath + " (FileID : " + lngID.ToString() + ")", 0, 1);
 
-                            WriteLogFile("StartTransfer(). --> sorgFilePath : " + sorgFilePath.ToString() + " - (Orig Size : " + lngOrigSize.ToString() + ") - (Prep Size : " + lngPrepSize.ToString() + ")", 0, 1);
+                            WriteLogFile("StartTransfer(). --> sorgFilePath : " + sorgFilePath + " - (Orig Size : " + lngOrigSize.ToString() + ") - (Prep Size : " + lngPrepSize.ToString() + ")", 0, 1);
 
                             if (System.IO.File.Exists(sSourcePath))
                                 WriteLogFile("StartTransfer(). --> File Exists : TRUE", 0, 1);
@@ -293,7 +293,7 @@ namespace VelreVel
                                 break;
                             }
 
-                            sSubFolder = Convert.ToString(objDTtransfer.Rows[i]["SubFolder"].ToString());
+                            sSubFolder = objDTtransfer.Rows[i]["SubFolder"].ToString();
                             sSubFolder = sSubFolder.Replace("/", "");
                             sStoreName = objDTtransfer.Rows[i]["StoreName"].ToString();
 
@@ -302,7 +302,7 @@ namespace VelreVel
                             lngID = (Convert.ToInt32(objDTtransfer.Rows[i]["ID"].ToString()));
                             lngOrigSize = (Convert.ToInt64(objDTtransfer.Rows[i]["OrigSize"].ToString()));
                             lngPrepSize = (Convert.ToInt64(objDTtransfer.Rows[i]["PrepSize"].ToString()));
-                            sorgFilePath = Convert.ToString(objDTtransfer.Rows[i]["Filename"].ToString());
+                            sorgFilePath = objDTtransfer.Rows[i]["Filename"].ToString();
 
                             if (string.IsNullOrEmpty(objDTtransfer.Rows[i]["BBOrigName"].ToString()))
                             {
@@ -310,7 +310,7 @@ namespace VelreVel
                             }
                             else
                             {
-                                sBBOrigName = (Convert.ToString(objDTtransfer.Rows[i]["BBOrigName"].ToString()));
+                                sBBOrigName = objDTtransfer.Rows[i]["BBOrigName"].ToString();
                             }
 
                             if (string.IsNullOrEmpty(objDTtransfer.Rows[i]["BBCatID"].ToString()))
@@ -329,13 +329,13 @@ namespace VelreVel
                             }
 
 
-                            sProcessStage = (Convert.ToString(objDTtransfer.Rows[i]["ProcessStage"].ToString()));
-                            sFilePathforBitBackup = (Convert.ToString(objDTtransfer.Rows[i]["Filename"].ToString()));
-                            strExtension = (Convert.ToString(objDTtransfer.Rows[i]["Extension"].ToString()));
+                            sProcessStage = objDTtransfer.Rows[i]["ProcessStage"].ToString();
+                            sFilePathforBitBackup = objDTtransfer.Rows[i]["Filename"].ToString();
+                            strExtension = objDTtransfer.Rows[i]["Extension"].ToString();
 
                             if (ST_BitBackup && IsSQLTempDatabase)
                             {
-                                try { BasePatchName = Convert.ToString(objDTtransfer.Rows[i]["BasePatchName"].ToString()); }
+                                try { BasePatchName = objDTtransfer.Rows[i]["BasePatchName"].ToString(); }
                                 catch { }
 
                                 try { PatchCount = Convert.ToInt32(objDTtransfer.Rows[i]["PatchCount"].ToString()); }
@@ -344,7 +344,7 @@ namespace VelreVel
                                 try { PatchStatus = Convert.ToInt32(objDTtransfer.Rows[i]["PatchStatus"].ToString()); }
                                 catch { }
 
-                                try { LastBaseName = Convert.ToString(objDTtransfer.Rows[i]["LastBaseName"].ToString()); }
+                                try { LastBaseName = objDTtransfer.Rows[i]["LastBaseName"].ToString(); }
                                 catch { }
                             }
 
@@ -474,11 +474,11 @@ namespace VelreVel
                                                             {
                                                                 try
                                                                 {
-                                                                    WriteLogFile("Split Cancel Backup.." + strfilename.ToString(), 3, 1);
+                                                                    WriteLogFile("Split Cancel Backup.." + strfilename, 3, 1);
                                                                     if (ftpClnt.Connected)
                                                                     {
                                                                         ftpClnt.Delete(AppendFS(sFTPDirectory, sSubFolder) + strfilename);
-                                                                        WriteLogFile("Split Cancel Backup.. Deleting File from Server" + strfilename.ToString(), 3, 1);
+                                                                        WriteLogFile("Split Cancel Backup.. Deleting File from Server" + strfilename, 3, 1);
                                                                     }
                                                                     else if (ConnectHSFTP())
                                                                     {
@@ -501,11 +501,11 @@ namespace VelreVel
                                                             {
                                                                 try
                                                                 {
-                                                                    WriteLogFile("Split Cancel Backup.." + strfilename.ToString(), 3, 1);
+                                                                    WriteLogFile("Split Cancel Backup.." + strfilename, 3, 1);
                                                                     if (ftpClnt.Connected)
                                                                     {
                                                                         ftpClnt.Delete(AppendFS(sFTPDirectory, sSubFolder) + strfilename);
-                                                                        WriteLogFile("Split Cancel Backup.. Deleting File from Server" + strfilename.ToString(), 3, 1);
+                                                                        WriteLogFile("Split Cancel Backup.. Deleting File from Server" + strfilename, 3, 1);
                                                                     }
                                                                     else if (ConnectHSFTP())
                                                                     {
@@ -592,11 +592,11 @@ namespace VelreVel
                                                                     {
                                                                         try
                                                                         {
-                                                                            WriteLogFile("Split Cancel Backup.." + strfilename.ToString(), 3, 1);
+                                                                            WriteLogFile("Split Cancel Backup.." + strfilename, 3, 1);
                                                                             if (ftpClnt.Connected)
                                                                             {
                                                                                 ftpClnt.Delete(AppendFS(sFTPDirectory, sSubFolder) + strfilename);
-                                                                                WriteLogFile("Split Cancel Backup.. Deleting File from Server" + strfilename.ToString(), 3, 1);
+                                                                                WriteLogFile("Split Cancel Backup.. Deleting File from Server" + strfilename, 3, 1);
                                                                             }
                                                                             else if (ConnectHSFTP())
                                                                             {
@@ -619,11 +619,11 @@ namespace VelreVel
                                                                     {
                                                                         try
                                                                         {
-                                                                            WriteLogFile("Split Cancel Backup.." + strfilename.ToString(), 3, 1);
+                                                                            WriteLogFile("Split Cancel Backup.." + strfilename, 3, 1);
                                                                             if (ftpClnt.Connected)
                                                                             {
                                                                                 ftpClnt.Delete(AppendFS(sFTPDirectory, sSubFolder) + strfilename);
-                                                                                WriteLogFile("Split Cancel Backup.. Deleting File from Server" + strfilename.ToString(), 3, 1);
+                                                                                WriteLogFile("Split Cancel Backup.. Deleting File from Server" + strfilename, 3, 1);
                                                                             }
                                                                             else if (ConnectHSFTP())
                                                                             {
@@ -707,8 +707,8 @@ namespace VelreVel
 
                                                                         if (blnMaxRetry)
                                                                         {
-                                                                            WriteLogFile("File is not transferred. FileName : " + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 0, 1);
-                                                                            WriteLogFile("FILE INTEGRITY VERIFIED FAILED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
+                                                                            WriteLogFile("File is not transferred. FileName : " + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 0, 1);
+                                                                            WriteLogFile("FILE INTEGRITY VERIFIED FAILED: " + sorgFilePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
 
                                                                             foreach (string strfilename in lstSplitFilename)
                                                                             {
@@ -785,10 +785,10 @@ namespace VelreVel
                                                                         objDTtransfer.Rows[i]["GoogleDriveFileID"] = GoogleDriveFileID;
                                                                         objDTtransfer.Rows[i]["OneDriveFileID"] = OneDriveFileID;
 
-                                                                        WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 3, 1);
-                                                                        WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
-                                                                        WriteLogFile("STORED SIZE: " + sorgFilePath.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 2, 1);
-                                                                        WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 1);
+                                                                        WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 3, 1);
+                                                                        WriteLogFile("TRANSFERRED : " + sSourcePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
+                                                                        WriteLogFile("STORED SIZE: " + sorgFilePath + " - (Comp.Size: " + lngPrepSize + " Bytes)", 2, 1);
+                                                                        WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 1);
                                                                         WriteLogFile("Trans.Size : " + lngFileSize, 3, 1);
 
                                                                         WriteLogFile("File Transferred - [F.ID] = " + lngID + " - [FileName] = " + sorgFilePath + "[" + mlngFilesTransferred + "] - [Size] = " + lngOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
@@ -821,8 +821,8 @@ namespace VelreVel
 
                                                                         IncrementFilesNotTransferred(lngSplitTransferredSize);
 
-                                                                        WriteLogFile("File is not transferred. FileName : " + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 0, 1);
-                                                                        WriteLogFile("FILE INTEGRITY VERIFIED FAILED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
+                                                                        WriteLogFile("File is not transferred. FileName : " + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 0, 1);
+                                                                        WriteLogFile("FILE INTEGRITY VERIFIED FAILED: " + sorgFilePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
 
                                                                         foreach (string strfilename in lstSplitFilename)
                                                                         {
@@ -892,10 +892,10 @@ namespace VelreVel
                                                                 objDTtransfer.Rows[i]["GoogleDriveFileID"] = GoogleDriveFileID;
                                                                 objDTtransfer.Rows[i]["OneDriveFileID"] = OneDriveFileID;
 
-                                                                WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 3, 1);
-                                                                WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
-                                                                WriteLogFile("STORED SIZE: " + sorgFilePath.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 2, 0);
-                                                                WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 0);
+                                                                WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 3, 1);
+                                                                WriteLogFile("TRANSFERRED : " + sSourcePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
+                                                                WriteLogFile("STORED SIZE: " + sorgFilePath + " - (Comp.Size: " + lngPrepSize + " Bytes)", 2, 0);
+                                                                WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 0);
                                                                 WriteLogFile("Trans.Size : " + lngFileSize, 3, 1);
 
                                                                 WriteLogFile("File Transferred - [F.ID] = " + lngID + " - [FileName] = " + sorgFilePath + "[" + mlngFilesTransferred + "] - [Size] = " + lngOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
@@ -933,10 +933,10 @@ namespace VelreVel
                                                             objDTtransfer.Rows[i]["GoogleDriveFileID"] = GoogleDriveFileID;
                                                             objDTtransfer.Rows[i]["OneDriveFileID"] = OneDriveFileID;
 
-                                                            WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 3, 1);
-                                                            WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
-                                                            WriteLogFile("STORED SIZE: " + sorgFilePath.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 2, 0);
-                                                            WriteLogFile("TRANSFERRED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 0);
+                                                            WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 3, 1);
+                                                            WriteLogFile("TRANSFERRED : " + sSourcePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
+                                                            WriteLogFile("STORED SIZE: " + sorgFilePath + " - (Comp.Size: " + lngPrepSize + " Bytes)", 2, 0);
+                                                            WriteLogFile("TRANSFERRED: " + sorgFilePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 0);
                                                             WriteLogFile("File Transferred - [F.ID] = " + lngID + " - [FileName] = " + sorgFilePath + "[" + mlngFilesTransferred + "] - [Size] = " + lngOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
                                                         }
 
@@ -1016,8 +1016,8 @@ namespace VelreVel
                                                                 WriteLogFile("Excp(StartTransfer(ftpClnt)). Ex -- " + ex.Message.ToString(), 0, 1);
                                                             }
                                                             IncrementFilesNotTransferred(lngSplitTransferredSize);
-                                                            WriteLogFile("File is not transferred. FileName : " + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 0, 1);
-                                                            WriteLogFile("FILE NOT TRANSFERRED: " + sStoreName.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
+                                                            WriteLogFile("File is not transferred. FileName : " + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 0, 1);
+                                                            WriteLogFile("FILE NOT TRANSFERRED: " + sStoreName + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
 
                                                             objDTtransfer.Rows[i]["ProcessStage"] = "3";
                                                             objDTtransfer.Rows[i]["Status"] = 1;
@@ -1108,7 +1108,7 @@ namespace VelreVel
                                                                 catch (Exception ex)
                                                                 {
                                                                     WriteLogFile("Excp(StartTransfer(File.Exists)). Ex -- " + ex.Message.ToString(), 0, 1);
-                                                                    WriteLogFile("StartTransfer(). -- sSourcePath : " + sSourcePath.ToString(), 0, 1);
+                                                                    WriteLogFile("StartTransfer(). -- sSourcePath : " + sSourcePath, 0, 1);
                                                                 }
                                                                 if (ST_BitBackup && (sPluginType != "Exchange Server")) // Bug 839
                                                                 {
@@ -1192,7 +1192,7 @@ namespace VelreVel
                                                                 catch (Exception ex)
                                                                 {
                                                                     WriteLogFile("Excp(StartTransfer(File.Exists)). Ex -- " + ex.Message.ToString(), 0, 1);
-                                                                    WriteLogFile("StartTransfer(). -- sSourcePath : " + sSourcePath.ToString(), 0, 1);
+                                                                    WriteLogFile("StartTransfer(). -- sSourcePath : " + sSourcePath, 0, 1);
                                                                 }
 
                                                                 if (ST_BitBackup && (sPluginType != "Exchange Server"))
@@ -1276,7 +1276,7 @@ namespace VelreVel
                                                         blnCheckFileExist = CheckFileExist_MDB(zConnString, Convert.ToInt32(objDTtransfer.Rows[i]["SetNameID"].ToString()), objDTtransfer.Rows[i]["Filename"].ToString(), objDTtransfer.Rows[i]["Extension"].ToString());
                                                         if (!(sListWarning.Exists(element => element == objDTtransfer.Rows[i]["Filename"].ToString())) && !blnCheckFileExist)
                                                         {
-                                                            WriteLogFile("WARN: FILE NOT EXIST IN TEMP LOCATION. FILENAME = " + sorgFilePath.ToString(), 0, 0);
+                                                            WriteLogFile("WARN: FILE NOT EXIST IN TEMP LOCATION. FILENAME = " + sorgFilePath, 0, 0);
                                                             WriteException_MDB(zConnString, Convert.ToInt32(objDTtransfer.Rows[i]["SetNameID"].ToString()), objDTtransfer.Rows[i]["Extension"].ToString(),
                                                             objDTtransfer.Rows[i]["Filename"].ToString(), objDTtransfer.Rows[i]["Filename"].ToString(),
                                                             "FILE NOT EXIST IN TEMP LOCATION.", 404);
@@ -1293,7 +1293,7 @@ namespace VelreVel
 
                                                         if (!(sListWarning.Exists(element => element == objDTtransfer.Rows[i]["Filename"].ToString())) && !blnCheckFileExist)
                                                         {
-                                                            WriteLogFile("WARN: FILE NOT EXIST IN TEMP LOCATION. FILENAME = " + sorgFilePath.ToString(), 0, 0);
+                                                            WriteLogFile("WARN: FILE NOT EXIST IN TEMP LOCATION. FILENAME = " + sorgFilePath, 0, 0);
                                                             WriteException_SQL(zConnString, Convert.ToInt32(objDTtransfer.Rows[i]["SetNameID"].ToString()), objDTtransfer.Rows[i]["Extension"].ToString(),
                                                             objDTtransfer.Rows[i]["Filename"].ToString(), objDTtransfer.Rows[i]["Filename"].ToString(),
                                                             "FILE NOT EXIST IN TEMP LOCATION.", 404);
@@ -1475,8 +1475,8 @@ namespace VelreVel
                                                         {
                                                             IncrementFilesNotTransferred(lngOrigSize);
 
-                                                            WriteLogFile("File is not transferred. FileName : " + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 0, 1);
-                                                            WriteLogFile("FILE INTEGRITY VERIFIED FAILED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
+                                                            WriteLogFile("File is not transferred. FileName : " + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 0, 1);
+                                                            WriteLogFile("FILE INTEGRITY VERIFIED FAILED: " + sorgFilePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
 
                                                             objDTtransfer.Rows[i]["ProcessStage"] = "3";
                                                             objDTtransfer.Rows[i]["Status"] = 1;
@@ -1511,10 +1511,10 @@ namespace VelreVel
                                                         objDTtransfer.Rows[i]["GoogleDriveFileID"] = GoogleDriveFileID;
                                                         objDTtransfer.Rows[i]["OneDriveFileID"] = OneDriveFileID;
 
-                                                        WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 3, 1);
-                                                        WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
-                                                        WriteLogFile("STORED SIZE: " + sorgFilePath.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 2, 1);
-                                                        WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 1);
+                                                        WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 3, 1);
+                                                        WriteLogFile("TRANSFERRED : " + sSourcePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
+                                                        WriteLogFile("STORED SIZE: " + sorgFilePath + " - (Comp.Size: " + lngPrepSize + " Bytes)", 2, 1);
+                                                        WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 1);
                                                         WriteLogFile("Trans.Size : " + lngFileSize, 3, 1);
 
                                                         WriteLogFile("File Transferred - [F.ID] = " + lngID + " - [FileName] = " + sorgFilePath + "[" + mlngFilesTransferred + "] - [Size] = " + lngOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
@@ -1532,8 +1532,8 @@ namespace VelreVel
 
                                                         IncrementFilesNotTransferred(lngOrigSize);
 
-                                                        WriteLogFile("File is not transferred. FileName : " + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 0, 1);
-                                                        WriteLogFile("FILE INTEGRITY VERIFIED FAILED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
+                                                        WriteLogFile("File is not transferred. FileName : " + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 0, 1);
+                                                        WriteLogFile("FILE INTEGRITY VERIFIED FAILED: " + sorgFilePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
 
                                                         objDTtransfer.Rows[i]["ProcessStage"] = "3";
                                                         objDTtransfer.Rows[i]["Status"] = 1;
@@ -1565,10 +1565,10 @@ namespace VelreVel
                                                 objDTtransfer.Rows[i]["GoogleDriveFileID"] = GoogleDriveFileID;
                                                 objDTtransfer.Rows[i]["OneDriveFileID"] = OneDriveFileID;
 
-                                                WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 3, 1);
-                                                WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
-                                                WriteLogFile("STORED SIZE: " + sorgFilePath.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 2, 0);
-                                                WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 0);
+                                                WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 3, 1);
+                                                WriteLogFile("TRANSFERRED : " + sSourcePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
+                                                WriteLogFile("STORED SIZE: " + sorgFilePath + " - (Comp.Size: " + lngPrepSize + " Bytes)", 2, 0);
+                                                WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 0);
                                                 WriteLogFile("Trans.Size : " + lngFileSize, 3, 1);
                                                 WriteLogFile("File Transferred - [F.ID] = " + lngID + " - [FileName] = " + sorgFilePath + "[" + mlngFilesTransferred + "] - [Size] = " + lngOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
                                             }
@@ -1587,10 +1587,10 @@ namespace VelreVel
                                             objDTtransfer.Rows[i]["GoogleDriveFileID"] = GoogleDriveFileID;
                                             objDTtransfer.Rows[i]["OneDriveFileID"] = OneDriveFileID;
 
-                                            WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 3, 1);
-                                            WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
-                                            WriteLogFile("STORED SIZE: " + sorgFilePath.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 2, 0);
-                                            WriteLogFile("TRANSFERRED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 0);
+                                            WriteLogFile("STORED as : " + AppendBS(sSubFolder) + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 3, 1);
+                                            WriteLogFile("TRANSFERRED : " + sSourcePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 3, 1);
+                                            WriteLogFile("STORED SIZE: " + sorgFilePath + " - (Comp.Size: " + lngPrepSize + " Bytes)", 2, 0);
+                                            WriteLogFile("TRANSFERRED: " + sorgFilePath + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 1, 0);
                                             WriteLogFile("File Transferred - [F.ID] = " + lngID + " - [FileName] = " + sorgFilePath + "[" + mlngFilesTransferred + "] - [Size] = " + lngOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
                                         }
                                     }
@@ -1639,8 +1639,8 @@ namespace VelreVel
                                                 WriteLogFile("Excp(StartTransfer(ftpClnt)). Ex -- " + ex.Message.ToString(), 0, 1);
                                             }
                                             IncrementFilesNotTransferred(lngOrigSize);
-                                            WriteLogFile("File is not transferred. FileName : " + sStoreName.ToString() + " - (Comp.Size: " + long.Parse(lngPrepSize.ToString()) + " Bytes)", 0, 1);
-                                            WriteLogFile("FILE NOT TRANSFERRED: " + sStoreName.ToString() + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
+                                            WriteLogFile("File is not transferred. FileName : " + sStoreName + " - (Comp.Size: " + lngPrepSize + " Bytes)", 0, 1);
+                                            WriteLogFile("FILE NOT TRANSFERRED: " + sStoreName + " - (Orig.Size: " + lngOrigSize.ToString() + " Bytes)", 0, 0);
 
                                             objDTtransfer.Rows[i]["ProcessStage"] = "3";
                                             objDTtransfer.Rows[i]["Status"] = 1;
@@ -1707,7 +1707,7 @@ namespace VelreVel
                                                 catch (Exception ex)
                                                 {
                                                     WriteLogFile("Excp(StartTransfer(File.Exists)). Ex -- " + ex.Message.ToString(), 0, 1);
-                                                    WriteLogFile("StartTransfer(). -- sSourcePath : " + sSourcePath.ToString(), 0, 1);
+                                                    WriteLogFile("StartTransfer(). -- sSourcePath : " + sSourcePath, 0, 1);
                                                 }
                                                 if (ST_BitBackup && (sPluginType != "Exchange Server")) //  Bug 839
                                                 {
@@ -1772,7 +1772,7 @@ namespace VelreVel
                                                 catch (Exception ex)
                                                 {
                                                     WriteLogFile("Excp(StartTransfer(File.Exists)). Ex -- " + ex.Message.ToString(), 0, 1);
-                                                    WriteLogFile("StartTransfer(). -- sSourcePath : " + sSourcePath.ToString(), 0, 1);
+                                                    WriteLogFile("StartTransfer(). -- sSourcePath : " + sSourcePath, 0, 1);
                                                 }
                                                 if (ST_BitBackup && (sPluginType != "Exchange Server")) // Bug 839
                                                 {
@@ -1840,7 +1840,7 @@ namespace VelreVel
                                         blnCheckFileExist = CheckFileExist_MDB(zConnString, Convert.ToInt32(objDTtransfer.Rows[i]["SetNameID"].ToString()), objDTtransfer.Rows[i]["Filename"].ToString(), objDTtransfer.Rows[i]["Extension"].ToString());
                                         if (!(sListWarning.Exists(element => element == objDTtransfer.Rows[i]["Filename"].ToString())) && !blnCheckFileExist)
                                         {
-                                            WriteLogFile("WARN: FILE NOT EXIST IN TEMP LOCATION. FILENAME = " + sorgFilePath.ToString(), 0, 0);
+                                            WriteLogFile("WARN: FILE NOT EXIST IN TEMP LOCATION. FILENAME = " + sorgFilePath, 0, 0);
                                             WriteException_MDB(zConnString, Convert.ToInt32(objDTtransfer.Rows[i]["SetNameID"].ToString()), objDTtransfer.Rows[i]["Extension"].ToString(),
                                             objDTtransfer.Rows[i]["Filename"].ToString(), objDTtransfer.Rows[i]["Filename"].ToString(),
                                             "FILE NOT EXIST IN TEMP LOCATION.", 404);
@@ -1856,7 +1856,7 @@ namespace VelreVel
 
                                         if (!(sListWarning.Exists(element => element == objDTtransfer.Rows[i]["Filename"].ToString())) && !blnCheckFileExist)
                                         {
-                                            WriteLogFile("WARN: FILE NOT EXIST IN TEMP LOCATION. FILENAME = " + sorgFilePath.ToString(), 0, 0);
+                                            WriteLogFile("WARN: FILE NOT EXIST IN TEMP LOCATION. FILENAME = " + sorgFilePath, 0, 0);
                                             WriteException_SQL(zConnString, Convert.ToInt32(objDTtransfer.Rows[i]["SetNameID"].ToString()), objDTtransfer.Rows[i]["Extension"].ToString(),
                                             objDTtransfer.Rows[i]["Filename"].ToString(), objDTtransfer.Rows[i]["Filename"].ToString(),
                                             "FILE NOT EXIST IN TEMP LOCATION.", 404);
