@@ -783,7 +783,7 @@ namespace VelreVel
                             {
                                 dtCatTempRecords.Dispose();
                             }
-                            catch (Exception exDuh)
+                            catch (Exception)
                             { }
                         }
                         this.BatchStatus = "Completed";
@@ -824,7 +824,7 @@ namespace VelreVel
                             {
                                 dtCatTempRecords.Dispose();
                             }
-                            catch (Exception exDuh)
+                            catch (Exception)
                             { }
                         }
                         this.BatchStatus = "Completed";
@@ -971,7 +971,7 @@ namespace VelreVel
                 mlngBytesTransferred += filesTransferred;
                 mlngBytesPrepared += filesPrepared;
             }
-            catch (Exception exISFT)
+            catch (Exception)
             { }
         }
 

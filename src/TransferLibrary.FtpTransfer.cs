@@ -113,7 +113,7 @@ namespace VelreVel
                 ST_ServerStatus = "";
                 return functionReturnValue;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 functionReturnValue = false;
                 return functionReturnValue;
@@ -415,7 +415,7 @@ namespace VelreVel
                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -565,7 +565,7 @@ namespace VelreVel
                         ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                         ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
 
                     }
@@ -605,7 +605,7 @@ namespace VelreVel
                             ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                             ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
 
                         }
