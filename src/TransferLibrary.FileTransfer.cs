@@ -954,31 +954,31 @@ namespace VelreVel
 
         #region Private Procedures
 
-        private void IncrementFilesTransferred(long filesTransferred, long filesPrepared)
+        private void IncrementFilesTransferred(long bytesTransferred, long bytesPrepared)
         {
             this.FTPBytesTransferred = 0;
             mlngFilesTransferred += 1;
-            mlngBytesTransferred += filesTransferred;
-            mlngBytesPrepared += filesPrepared;
+            mlngBytesTransferred += bytesTransferred;
+            mlngBytesPrepared += bytesPrepared;
         }
 
-        private void IncrementSplitFilesTransferred(long filesTransferred, long filesPrepared)
+        private void IncrementSplitFilesTransferred(long bytesTransferred, long bytesPrepared)
         {
             try
             {
                 this.FTPBytesTransferred = 0;
                 mlngFilesTransferred += 1;
-                mlngBytesTransferred += filesTransferred;
-                mlngBytesPrepared += filesPrepared;
+                mlngBytesTransferred += bytesTransferred;
+                mlngBytesPrepared += bytesPrepared;
             }
             catch (Exception)
             { }
         }
 
-        private void IncrementFilesNotTransferred(long filesNotTransferred)
+        private void IncrementFilesNotTransferred(long bytesNotTransferred)
         {
             mlngFilesNotTransferred += 1;
-            mlngBytesNotTransferred += filesNotTransferred;
+            mlngBytesNotTransferred += bytesNotTransferred;
         }
 
         #endregion
