@@ -21,7 +21,7 @@ namespace VelreVel
 			strBackupLog = BackupLogPath;
 			string sBBOrigName = "";
 			long lngBBCatID = 0;
-			int lngRestoreFileCount = 100;
+			int lngQueueLimit = 100;
 			string sStoreName = "";
 			string sSourcePath = "";
 			string sorgFilePath = "";
@@ -56,7 +56,7 @@ namespace VelreVel
 
             if (FTPQueueLimit > 0)
             {
-                lngRestoreFileCount = FTPQueueLimit;
+                lngQueueLimit = FTPQueueLimit;
             }
 
             try
@@ -142,11 +142,11 @@ namespace VelreVel
 
                     if (IsSQLTempDatabase)
                     {
-                        objDTtransfer = ST_GetTransDetails(lngRestoreFileCount, "", "");
+                        objDTtransfer = ST_GetTransDetails(lngQueueLimit, "", "");
                     }
                     else if (System.IO.File.Exists(AppendBS(SR_TempDBLocation) + SR_TempDBName))
                     {
-                        objDTtransfer = ST_GetTransDetails(lngRestoreFileCount, SR_TempDBLocation, SR_TempDBName);
+                        objDTtransfer = ST_GetTransDetails(lngQueueLimit, SR_TempDBLocation, SR_TempDBName);
                     }
                 }
                 else
