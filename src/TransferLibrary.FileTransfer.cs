@@ -390,9 +390,9 @@ namespace VelreVel
                             WriteLogFile("FileTransfer() Google Upload Status: " + GoogleDriveFileID.ToString(), 0, 1);
                         }
                     }
-                    catch (Exception exS3)
+                    catch (Exception exGoogle)
                     {
-                        WriteLogFile("Excp(FileTransfer()) Google. Ex -- " + exS3.Message.ToString(), 0, 1);
+                        WriteLogFile("Excp(FileTransfer()) Google. Ex -- " + exGoogle.Message.ToString(), 0, 1);
                     }
 
                     if (strNpLog == "True" || strNpLog == "Trans")
