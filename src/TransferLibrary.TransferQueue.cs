@@ -157,8 +157,7 @@ namespace VelreVel
                     if (strNpLog == "DB" || strNpLog == "DB-Trans")
                     {
                         swTransDB.Stop();
-                        string tFTimeTmp = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
-                        WriteLogFile(string.Format("ST_GetTransDetails() => swTransDB : " + tFTimeTmp), 0, 0);
+                        WriteLogFile(string.Format("ST_GetTransDetails() => swTransDB : " + FormattedTimeFromMilliSecond(swTransDB.Elapsed)), 0, 0);
                         WriteLogFile(string.Format("ST_GetTransDetails() => End."), 0, 0);
                         WriteLogFile(string.Format(" "), 0, 0);
                     }
@@ -311,8 +310,7 @@ namespace VelreVel
                     if (strNpLog == "DB" || strNpLog == "DB-Trans")
                     {
                         swTransDB.Stop();
-                        string tFTimeTmp = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
-                        WriteLogFile(string.Format("ST_GetTransDetails() => swTransDB : " + tFTimeTmp), 0, 0);
+                        WriteLogFile(string.Format("ST_GetTransDetails() => swTransDB : " + FormattedTimeFromMilliSecond(swTransDB.Elapsed)), 0, 0);
                         WriteLogFile(string.Format("ST_GetTransDetails() => End."), 0, 0);
                         WriteLogFile(string.Format(" "), 0, 0);
                     }
@@ -342,8 +340,7 @@ namespace VelreVel
                 if (strNpLog == "DB" || strNpLog == "DB-Trans")
                 {
                     swTransDB.Stop();
-                    string tFTimeTmp = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
-                    WriteLogFile(string.Format("ST_GetTransDetails() => swTransDB : " + tFTimeTmp), 0, 0);
+                    WriteLogFile(string.Format("ST_GetTransDetails() => swTransDB : " + FormattedTimeFromMilliSecond(swTransDB.Elapsed)), 0, 0);
                     WriteLogFile(string.Format("ST_GetTransDetails() => End."), 0, 0);
                     WriteLogFile(string.Format(" "), 0, 0);
                 }
@@ -691,8 +688,7 @@ namespace VelreVel
                     if (strNpLog == "DB" || strNpLog == "DB-Trans")
                     {
                         swTransDB.Stop();
-                        string tFTimeTmp = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
-                        WriteLogFile(string.Format("ClearCatalogTempforServerTransfer_MDB() => swTransDB : " + tFTimeTmp), 0, 0);
+                        WriteLogFile(string.Format("ClearCatalogTempforServerTransfer_MDB() => swTransDB : " + FormattedTimeFromMilliSecond(swTransDB.Elapsed)), 0, 0);
                         WriteLogFile(string.Format("ClearCatalogTempforServerTransfer_MDB() => End."), 0, 0);
                         WriteLogFile(string.Format(" "), 0, 0);
                     }
@@ -726,8 +722,7 @@ namespace VelreVel
                     if (strNpLog == "DB" || strNpLog == "DB-Trans")
                     {
                         swTransDB.Stop();
-                        string tFTimeTmp = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
-                        WriteLogFile(string.Format("ClearCatalogTempforServerTransfer_MDB() => swTransDB : " + tFTimeTmp), 0, 0);
+                        WriteLogFile(string.Format("ClearCatalogTempforServerTransfer_MDB() => swTransDB : " + FormattedTimeFromMilliSecond(swTransDB.Elapsed)), 0, 0);
                         WriteLogFile(string.Format("ClearCatalogTempforServerTransfer_MDB() => End."), 0, 0);
                         WriteLogFile(string.Format(" "), 0, 0);
                     }
