@@ -113,7 +113,7 @@ namespace VelreVel
                 ST_ServerStatus = "";
                 return functionReturnValue;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 functionReturnValue = false;
                 return functionReturnValue;
@@ -205,7 +205,7 @@ namespace VelreVel
                         WriteLogFile("ConnectHSFTP() --> While Begin()", 3);
                         if (strTempServer != null && strTempServer != "")
                         {
-                            if (strTempServer.ToString().ToString().IndexOf(":") > 0)
+                            if (strTempServer.IndexOf(":") > 0)
                             {
                                 arrSrvStr = strTempServer.Split(':');
                                 if (arrSrvStr.Length != 0)
@@ -415,7 +415,7 @@ namespace VelreVel
                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -466,14 +466,14 @@ namespace VelreVel
                         catch (Exception ex)
                         {
                             WriteLogFile("Excp(TransferFiletoServer()).. Ex -- " + ex.Message.ToString(), 0);
-                            WriteLogFile("TransferFiletoServer(). File : " + sFile.ToString(), 0);
+                            WriteLogFile("TransferFiletoServer(). File : " + sFile, 0);
                             return false;
                         }
                     }
                     else
                     {
                         WriteLogFile("TransferFiletoServer(). --> Re-try failed.", 0);
-                        WriteLogFile("TransferFiletoServer(). File : " + sFile.ToString(), 0);
+                        WriteLogFile("TransferFiletoServer(). File : " + sFile, 0);
                         return false;
                     }
 
@@ -519,7 +519,7 @@ namespace VelreVel
                 else
                 {
                     WriteLogFile("TransferFiletoServer(). --> Re-try failed.", 0);
-                    WriteLogFile("TransferFiletoServer(). File : " + sFile.ToString(), 0);
+                    WriteLogFile("TransferFiletoServer(). File : " + sFile, 0);
                     return false;
                 }
             }
@@ -565,7 +565,7 @@ namespace VelreVel
                         ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                         ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
 
                     }
@@ -605,7 +605,7 @@ namespace VelreVel
                             ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                             ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
 
                         }
