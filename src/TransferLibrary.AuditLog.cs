@@ -53,7 +53,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling WriteException_MDB() => Begin.", 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans") { WriteLogFile("Calling WriteException_MDB().", 0, 1); }
@@ -129,7 +129,7 @@ namespace VelreVel
                                     WriteBackupErrorinSessioninfo(sTrans_DBError);
                                 }
                                 WriteLogFile("Excp(WriteException_MDB(ExecuteNonQuery)). Ex -- " + ex.Message.ToString(), 0, 1);
-                                break;
+                                throw;
                             }
                         }
                         if (bReconnect)
@@ -213,7 +213,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling WriteException_SQL() => Begin.", 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans") { WriteLogFile("Calling WriteException_SQL().", 0, 1); }
@@ -259,6 +259,7 @@ namespace VelreVel
                             WriteBackupErrorinSessioninfo(sTrans_DBError);
                         }
                         WriteLogFile("Excp(WriteException_SQL(ExecuteNonQuery)). Ex -- " + ex.Message.ToString(), 0, 1);
+                        throw;
                     }
                     try
                     {
@@ -328,7 +329,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling CheckFileExist_MDB() => Begin.", 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans") { WriteLogFile("Calling CheckFileExist_MDB().", 0, 1); }
@@ -401,7 +402,8 @@ namespace VelreVel
                                     {
                                         System.Threading.Thread.Sleep(MDB_DELAY);
                                         iLockedCnt++;
-                                        continue;
+                                        bReconnect = true;
+                                        break;
                                     }
                                     else
                                     { WriteLogFile("Excp(CheckFileExist_MDB(DB)).. Ex -- " + ex.Message.ToString(), 0, 1); }
@@ -502,7 +504,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling CheckFileExist_SQL() => Begin.", 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             sFileName = sFileName.Replace("'", "''");
 
@@ -671,7 +673,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling UpdatePatch_MDB() => Begin.", 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             CatalogID = GetCatalogID_MDB(sTransConnStr, intSetNameID, sFileName, sExtension);

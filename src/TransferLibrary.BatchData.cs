@@ -17,7 +17,7 @@ namespace VelreVel
 
         private DataTable GetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName)
         {
-            if (strNpLog == "DB" || strNpLog == "DB-Trans") { WriteLogFile("Calling GetData_SQL() => Begin.", 0, 0); WriteLogFile("GetData_SQL() => sSQL : " + sSQL, 0, 0); swTransDB.Start(); }
+            if (strNpLog == "DB" || strNpLog == "DB-Trans") { WriteLogFile("Calling GetData_SQL() => Begin.", 0, 0); WriteLogFile("GetData_SQL() => sSQL : " + sSQL, 0, 0); swTransDB.Restart(); }
             if (strNpLog == "True" || strNpLog == "Trans") WriteLogFile("Calling GetData_SQL().", 0, 1);
 
             DataTable tblRecords = null;
@@ -68,7 +68,7 @@ namespace VelreVel
                     }
                     catch (Exception exp) { WriteLogFile("Excp(GetData_SQL(ds)). Ex -- " + exp.Message.ToString(), 0, 1); tblRecords = null; }
                 }
-                catch (Exception exsql) { WriteLogFile("Excp(GetData_SQL()). Ex. -- " + exsql.Message.ToString(), 0, 1); WriteLogFile("GetData_SQL(). --> Query : " + sSQL.ToString(), 0, 1); WriteLogFile("GetData_SQL(). --> Connectionstring : " + MaskConnStringPassword(gSQLConnectionString), 0, 1); }
+                catch (Exception exsql) { sqlConn.Dispose(); WriteLogFile("Excp(GetData_SQL()). Ex. -- " + exsql.Message.ToString(), 0, 1); WriteLogFile("GetData_SQL(). --> Query : " + sSQL.ToString(), 0, 1); WriteLogFile("GetData_SQL(). --> Connectionstring : " + MaskConnStringPassword(gSQLConnectionString), 0, 1); }
 
                 try { ds.Dispose(); }
                 catch (Exception) { }
@@ -89,7 +89,7 @@ namespace VelreVel
         {
             int iCount = 0, dlCount = 0;
 
-            if (strNpLog == "DB" || strNpLog == "DB-Trans") { WriteLogFile("Calling getDataforBatch_OLDB() => Begin.", 0, 0); WriteLogFile("GetData_MDB() => sQuery : " + sQuery, 0, 0); swTransDB.Start(); }
+            if (strNpLog == "DB" || strNpLog == "DB-Trans") { WriteLogFile("Calling getDataforBatch_OLDB() => Begin.", 0, 0); WriteLogFile("GetData_MDB() => sQuery : " + sQuery, 0, 0); swTransDB.Restart(); }
             if (strNpLog == "True" || strNpLog == "Trans") WriteLogFile("Calling getDataforBatch_OLDB().", 0, 1);
 
             DataTable tblRecords = null;
@@ -257,7 +257,7 @@ namespace VelreVel
         }
         private DataTable GetCatalogTempRecordsforBatch(string sConnString, int SetID)
         {
-            if (strNpLog == "DB" || strNpLog == "DB-Trans") { WriteLogFile("Calling GetCatalogTempRecordsforBatch() => Begin.", 0, 0); swTransDB.Start(); }
+            if (strNpLog == "DB" || strNpLog == "DB-Trans") { WriteLogFile("Calling GetCatalogTempRecordsforBatch() => Begin.", 0, 0); swTransDB.Restart(); }
             if (strNpLog == "True" || strNpLog == "Trans") WriteLogFile("Calling GetCatalogTempRecordsforBatch().", 0, 1);
 
             DataTable dtCatTemp = new DataTable();

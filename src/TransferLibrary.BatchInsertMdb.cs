@@ -22,7 +22,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling InsertPrimaryCatalogforTransBatch_MDB() => Begin.", 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans")
@@ -50,6 +50,7 @@ namespace VelreVel
                         {
                             for (int i = 0; i < dtTemp.Rows.Count; i++)
                             {
+                                IsPluginExist = false;
                                 cnMDBCatalog.Open();
                                 iretryCommand = 0;
                                 bool bRowInserted = true;
@@ -269,7 +270,7 @@ namespace VelreVel
                                             command.Parameters.AddWithValue("@PartialPurge", dtTemp.Rows[i]["PartialPurge"].ToString());
                                             command.Parameters.AddWithValue("@ProcessStage", dtTemp.Rows[i]["ProcessStage"].ToString());
 
-                                            int ixIndex = 0;
+                                            int ixIndex = dtTemp.Rows[i]["LPathID"].ToString() == "" ? 0 : Convert.ToInt32(dtTemp.Rows[i]["LPathID"].ToString());
 
 
                                             FileInfo fi = new FileInfo(dtTemp.Rows[i]["FileName"].ToString());

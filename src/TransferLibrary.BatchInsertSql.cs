@@ -20,7 +20,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling InsertPrimaryCatalogforTransBatch_SQL() => Begin.", 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             if (strNpLog == "True" || strNpLog == "Trans")
             {
@@ -48,6 +48,7 @@ namespace VelreVel
                         {
                             for (int i1 = 0; i1 < dt.Rows.Count; i1++)
                             {
+                                IsPluginExist = false;
                                 transCn.Open();
                                 bool bRowInserted = true;
                                 if (IsSPInsert)
@@ -640,7 +641,7 @@ namespace VelreVel
                                                 command.Parameters.AddWithValue("@LPathID", Convert.ToInt32(dt.Rows[i1]["LPathID"].ToString()));
                                             command.Parameters.AddWithValue("@PartialPurge", dt.Rows[i1]["PartialPurge"].ToString());
                                             command.Parameters.AddWithValue("@ProcessStage", dt.Rows[i1]["ProcessStage"].ToString());
-                                            int intLPathID = 0;
+                                            int intLPathID = dt.Rows[i1]["LPathID"].ToString() == "" ? 0 : Convert.ToInt32(dt.Rows[i1]["LPathID"].ToString());
                                             System.IO.FileInfo lGetDirInfo = new System.IO.FileInfo(dt.Rows[i1]["FileName"].ToString()); //Get Directory Name 
                                             string strLongDirName = lGetDirInfo.DirectoryName;
                                             if (intLPathID > 0)
@@ -712,6 +713,7 @@ namespace VelreVel
                                                 if (bSplit)
                                                 {
                                                     lngCatalogID = Convert.ToInt64(command.ExecuteScalar());
+                                                    iCount = lngCatalogID > 0 ? 1 : 0;
                                                 }
                                                 else
                                                 {

@@ -17,7 +17,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling InsertPrimaryCatalogforServerTransfer_MDB() => Begin.", 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
 

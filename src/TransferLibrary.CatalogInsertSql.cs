@@ -39,7 +39,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling InsertPrimaryCatalogforServerTransfer_SQL() => Begin.", 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             if (strNpLog == "True" || strNpLog == "Trans")
             {
@@ -79,7 +79,7 @@ namespace VelreVel
 
                                 if (string.IsNullOrEmpty(objDTtransfer.Rows[count]["DateStamp"].ToString()))
                                 {
-                                    objCommand.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt")));
+                                    objCommand.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture));
                                 }
                                 else
                                 {
@@ -910,6 +910,7 @@ namespace VelreVel
                                         if (bSplit)
                                         {
                                             catID = Convert.ToInt64(command.ExecuteScalar());
+                                            iRowsAffect = catID > 0 ? 1 : 0;
                                         }
                                         else
                                         {

@@ -21,7 +21,7 @@ namespace VelreVel
                 if (strNpLog == "DB" || strNpLog == "DB-Trans")
                 {
                     WriteLogFile("Calling UpdatePatch_SQL() => Begin.");
-                    swTransDB.Start();
+                    swTransDB.Restart();
                 }
                 long ID = 0;
                 string sOldPatchName = "";
@@ -102,7 +102,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling GetCatalogID_Split() => Begin.");
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             long ID = 0;
             if (strNpLog == "True" || strNpLog == "Trans")
@@ -179,7 +179,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling GetCatalogID_MDB_Split() => Begin.");
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             DataTable objData = new DataTable();
             long ID = 0;
@@ -289,7 +289,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling GetCatalogID_SQL_Split() => Begin.");
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             sFileName = sFileName.Replace("'", "''");
             if (sExtension != null)
@@ -354,7 +354,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling GetCatalogID_MDB() => Begin.");
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             sFileName = sFileName.Replace("'", "''");
             if (sExtension != null)
@@ -523,7 +523,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling GetCatalogID_SQL() => Begin.");
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             sFileName = sFileName.Replace("'", "''");
             if (sExtension != null)
@@ -592,7 +592,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling ST_GetPatchDetails() => Begin.");
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             if (strNpLog == "True" || strNpLog == "Trans")
             {

@@ -24,7 +24,7 @@ namespace VelreVel
             {
                 WriteLogFile("Calling InsertPatch_MDB() => Begin.", 0, 0);
                 // Start Stopwatch - DB execution
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             if (strNpLog == "True" || strNpLog == "Trans") { WriteLogFile("Calling InsertPatch_MDB().", 0, 1); }
 
@@ -181,7 +181,7 @@ namespace VelreVel
             {
                 WriteLogFile("Calling InsertPatch_SQL() => Begin.", 0, 0);
                 // Start Stopwatch - DB execution time.
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             if (strNpLog == "True" || strNpLog == "Trans") { WriteLogFile("Calling InsertPatch_SQL().", 0, 1); }
 
@@ -296,7 +296,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling GetPatchName_MDB() => Begin.", 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             string strQuery="";
@@ -361,7 +361,7 @@ namespace VelreVel
                                     System.Threading.Thread.Sleep(MDB_DELAY);
 
                                     RetryCount2 = RetryCount2 + 1;
-                                    continue;
+                                    goto retrymdb;
                                 }
                                 else
                                     WriteLogFile("Excp(GetPatchName_MDB(DB)).. " + "Ex -- " + ex.Message.ToString(), 0, 1);
@@ -463,7 +463,7 @@ namespace VelreVel
             {
                 WriteLogFile("Calling GetPatchName_SQL() => Begin.", 0, 0);
                 // Start Stopwatch - DB Execution time
-                swTransDB.Start();
+                swTransDB.Restart();
             }
             if (strNpLog == "True" || strNpLog == "Trans") { WriteLogFile("Calling GetPatchName_SQL().", 0, 1); }
 
@@ -810,7 +810,8 @@ namespace VelreVel
                     oDbCon.Open();
                     while (true)
                     {
-
+                        try
+                        {
                         using (OleDbCommand oDbCom = new OleDbCommand(sSQLQuery, oDbCon))
                         {
                             oDbCom.CommandTimeout = intCommandTimeOut;
@@ -818,8 +819,6 @@ namespace VelreVel
                             oDbCom.Dispose();
                         }
 
-                        try
-                        {
                             oDbCon.Close();
                             oDbCon.Dispose();
                             break;
@@ -860,7 +859,7 @@ namespace VelreVel
                             }
 
                             WriteLogFile("Excp(UpdateDBTemp_MDB(con.Close)). " + "Ex -- " + ex.Message.ToString(), 0, 1);
-                            break;
+                            throw;
                         }
                     }
                 }

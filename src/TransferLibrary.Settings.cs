@@ -673,26 +673,30 @@ namespace VelreVel
             }
         }
 
-        private void SQLDB_Begin_Transaction()
+        private bool SQLDB_Begin_Transaction()
         {
             try
             {
                 mySQLtransaction = DB_SQL_Connection.BeginTransaction(IsolationLevel.ReadCommitted);
+                return true;
             }
             catch (Exception Exception)
             {
                 WriteLogFile("Excp(SQLDB_Begin_Transaction()). Ex. : " + Exception.Message.ToString(), 0, DEBUG_LOG);
+                return false;
             }
         }
-        private void SQLDB_Commit()
+        private bool SQLDB_Commit()
         {
             try
             {
                 mySQLtransaction.Commit();
+                return true;
             }
             catch (Exception Exception)
             {
                 WriteLogFile("Excp(SQLDB_Commit()). Ex. : " + Exception.Message.ToString(), 0, DEBUG_LOG);
+                return false;
             }
         }
 
@@ -923,7 +927,7 @@ namespace VelreVel
             {
                 WriteLogFile("Calling InsertRecordstoSQLDB() => Begin.", 0, BACKUP_LOG);
                 WriteLogFile("InsertRecordstoSQLDB() => strQuery : " + strQuery, 0, BACKUP_LOG);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans")
@@ -973,7 +977,7 @@ namespace VelreVel
                 WriteLogFile("InsertRecordstoSQLDB(). --> Query : " + strQuery.ToString(), 0, DEBUG_LOG);
                 WriteLogFile("InsertRecordstoSQLDB(). --> Server Name : " + strSerName.ToString(), 0, DEBUG_LOG);
                 WriteLogFile("InsertRecordstoSQLDB(). --> DB Name : " + strDBName.ToString(), 0, DEBUG_LOG);
-                WriteLogFile("InsertRecordstoSQLDB(). --> User Name : " + strUserName.ToString(), 0, DEBUG_LOG);
+                WriteLogFile("InsertRecordstoSQLDB(). --> User Name : " + strUserName, 0, DEBUG_LOG);
                 WriteLogFile("InsertRecordstoSQLDB(). --> Password : ********", 0, DEBUG_LOG);
                 if (strNpLog == "DB" || strNpLog == "DB-Trans")
                 {

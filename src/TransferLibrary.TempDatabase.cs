@@ -19,7 +19,7 @@ namespace VelreVel
             {
                 WriteLogFile("Calling UpdateRecordstoSQLDB() => Begin.", 0, 0);
                 WriteLogFile("UpdateRecordstoSQLDB() => strQuery : " + strQuery, 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans")
@@ -139,7 +139,7 @@ namespace VelreVel
             {
                 WriteLogFile("Calling DeleteRecordstoSQLDB() => Begin.", 0, 0);
                 WriteLogFile("DeleteRecordstoSQLDB() => strQuery : " + strQuery, 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans")
@@ -182,7 +182,7 @@ namespace VelreVel
                 WriteLogFile("DeleteRecordstoSQLDB(). --> Query : " + (strQuery.ToString()), 0, 1);
                 WriteLogFile("DeleteRecordstoSQLDB(). --> DB Name : " + (strDBName.ToString()), 0, 1);
                 WriteLogFile("DeleteRecordstoSQLDB(). --> Server Name : " + (strSerName.ToString()), 0, 1);
-                WriteLogFile("DeleteRecordstoSQLDB(). --> User Name : " + (strUserName.ToString()), 0, 1);
+                WriteLogFile("DeleteRecordstoSQLDB(). --> User Name : " + strUserName, 0, 1);
 
                 if (strNpLog == "DB" || strNpLog == "DB-Trans")
                 {
@@ -203,7 +203,7 @@ namespace VelreVel
             {
                 WriteLogFile("Calling GetData_MDB() => Begin.", 0, 0);
                 WriteLogFile("GetData_MDB() => sSQL : " + sSQL, 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans")
@@ -258,6 +258,7 @@ namespace VelreVel
                                     {
                                         System.Threading.Thread.Sleep(MDB_DELAY);
                                         iCnt++;
+                                        tmpcon.Dispose();
                                         goto retrymdb;
                                     }
                                     else
@@ -461,7 +462,7 @@ namespace VelreVel
             {
                 WriteLogFile("Calling getDataforBatch_TempSQL() => Begin.", 0, 0);
                 WriteLogFile("getDataforBatch_TempSQL() => sQuery : " + sQuery, 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans")
@@ -598,7 +599,7 @@ namespace VelreVel
             {
                 WriteLogFile("Calling GetData_TempSQL() => Begin.", 0, 0);
                 WriteLogFile("GetData_TempSQL() => sSQL : " + sSQL, 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans")
@@ -698,7 +699,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile("Calling GetCatalogTempRecordsforBatch_TempSQL() => Begin.", 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans")

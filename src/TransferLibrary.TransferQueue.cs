@@ -22,7 +22,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile(string.Format("Calling ST_GetTransDetails() => Begin."), 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans")
@@ -354,7 +354,7 @@ namespace VelreVel
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
                 WriteLogFile(string.Format("Calling ClearCatalogTempforServerTransfer_MDB() => Begin."), 0, 0);
-                swTransDB.Start();
+                swTransDB.Restart();
             }
 
             if (strNpLog == "True" || strNpLog == "Trans")
