@@ -705,6 +705,8 @@ namespace VelreVel
                             this.BatchStatus = "Completed";
                             this.TransCompleted = true;
                         }
+                        else
+                            this.BatchStatus = "Error";
                         return false;
                     }
                     else
@@ -714,6 +716,8 @@ namespace VelreVel
                             this.BatchStatus = "Completed";
                             this.TransCompleted = true;
                         }
+                        else
+                            this.BatchStatus = "Error";
                         return false;
                     }
                 }

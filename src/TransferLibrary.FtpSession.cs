@@ -540,9 +540,9 @@ namespace VelreVel
 			{
 				ftpClnt.AbortTransfer();
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
-				WriteLogFile("Excp(AbortTransfer()). Ex : " + sFTPError, 0);
+				WriteLogFile("Excp(AbortTransfer()). Ex : " + ex.Message, 0);
 			}
 
 		}
@@ -738,7 +738,7 @@ namespace VelreVel
 			{
 				foreach (char ch in strKey.ToCharArray())
 				{
-					if (ch > '}')
+					if (ch > '\u007F')
 					{
 						return (true);
 					}

@@ -113,8 +113,11 @@ namespace VelreVel
                 ST_ServerStatus = "";
                 return functionReturnValue;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                WriteLogFile("Excp(ConnectFTP()). Ex : " + ex.Message.ToString(), 0);
+                ST_AttemptWindow = "";
+                ST_ServerStatus = "";
                 functionReturnValue = false;
                 return functionReturnValue;
             }
@@ -411,8 +414,11 @@ namespace VelreVel
 
             try
             {
+                ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
                 ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
+                ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
+                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
             }
             catch (Exception)
@@ -561,8 +567,11 @@ namespace VelreVel
                 {
                     try
                     {
+                        ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
                         ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
+                        ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
                         ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
+                        ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                         ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
                     }
                     catch (Exception)
@@ -601,8 +610,11 @@ namespace VelreVel
                     {
                         try
                         {
+                            ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
                             ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
+                            ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
                             ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
+                            ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                             ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
                         }
                         catch (Exception)

@@ -50,8 +50,11 @@ namespace VelreVel
                 {
                     try
                     {
+                        this.ftpClnt.Progress -= new FtpProgressEventHandler(this.ftpClient_Progress);
                         this.ftpClnt.Progress += new FtpProgressEventHandler(this.ftpClient_Progress);
+                        this.ftpClnt.Trace -= new SegmentEventHandler(this.ftpClnt_Trace);
                         this.ftpClnt.Trace += new SegmentEventHandler(this.ftpClnt_Trace);
+                        this.ftpClnt.ConnectedChanged -= new EventHandler(this.ftpClnt_ConnectedChanged);
                         this.ftpClnt.ConnectedChanged += new EventHandler(this.ftpClnt_ConnectedChanged);
                     }
                     catch (Exception) { }
@@ -115,8 +118,11 @@ namespace VelreVel
                     {
                         try
                         {
+                            this.ftpClnt.Progress -= new FtpProgressEventHandler(this.ftpClient_Progress);
                             this.ftpClnt.Progress += new FtpProgressEventHandler(this.ftpClient_Progress);
+                            this.ftpClnt.Trace -= new SegmentEventHandler(this.ftpClnt_Trace);
                             this.ftpClnt.Trace += new SegmentEventHandler(this.ftpClnt_Trace);
+                            this.ftpClnt.ConnectedChanged -= new EventHandler(this.ftpClnt_ConnectedChanged);
                             this.ftpClnt.ConnectedChanged += new EventHandler(this.ftpClnt_ConnectedChanged);
                         }
                         catch (Exception) { }

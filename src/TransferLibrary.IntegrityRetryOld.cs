@@ -144,7 +144,7 @@ namespace VelreVel
                             }
                             catch (Exception Ex)
                             {
-                                if (Ex.Message.ToString() == "The system cannot find the file specified")
+                                if ((Ex as System.ComponentModel.Win32Exception)?.NativeErrorCode == 2)
                                 {
                                     Process.Start(AppendBS(MDBPath) + "velreVel.exe", "");
                                 }
@@ -316,7 +316,7 @@ namespace VelreVel
                                 }
                                 catch (Exception Ex)
                                 {
-                                    if (Ex.Message.ToString() == "The system cannot find the file specified")
+                                    if ((Ex as System.ComponentModel.Win32Exception)?.NativeErrorCode == 2)
                                     {
                                         Process.Start(AppendBS(MDBPath) + "velreVel.exe", "");
                                     }

@@ -567,7 +567,7 @@ namespace VelreVel
 
 							if (strNpLog == "True" || strNpLog == "Trans")
 							{
-								WriteLogFile("ConnectToServer(). --> welcomMess : " + welcomMess.ToString(), 0, 1);
+								WriteLogFile("ConnectToServer(). --> welcomMess : " + welcomMess, 0, 1);
 							}
 
 							if (!(welcomMess == null))

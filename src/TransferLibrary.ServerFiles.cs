@@ -715,8 +715,11 @@ namespace VelreVel
             }
             try
             {
+                ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
                 ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
+                ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
+                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
             }
             catch (Exception)
@@ -855,8 +858,11 @@ namespace VelreVel
             }
             try
             {
+                ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
                 ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
+                ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
+                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
             }
             catch (Exception)

@@ -100,7 +100,10 @@ namespace VelreVel
             }
             catch (Exception ex)
             {
+                WriteLogFile("Excp(RW_ConnectFTP()). Ex : " + ex.Message.ToString(), 0, 1);
                 bChk = false;
+                this.ST_AttemptWindow = "";
+                this.ST_ServerStatus = "";
             }
             return bChk;
         }
@@ -336,6 +339,8 @@ namespace VelreVel
                 WriteLogFile("RW_ConnectFTP() --> Password : ********", 0, 1);
                 WriteLogFile("RW_ConnectFTP() --> AccountGroup : " + AccountGroup, 0, 1);
                 bChk = false;
+                this.ST_AttemptWindow = "";
+                this.ST_ServerStatus = "";
             }
             return bChk;
         }
@@ -473,7 +478,7 @@ namespace VelreVel
                                                     if ((leItem1.TimeStamp.IndexOf(":") > 0))
                                                     {
                                                         TimeStampSplit = leItem1.TimeStamp.Split(' ');
-                                                        if (TimeStampSplit.Length >= 2)
+                                                        if (TimeStampSplit.Length >= 3)
                                                         {
                                                             strTimeStamp = TimeStampSplit[0] + " " + TimeStampSplit[1] + " " +
                                                                 System.DateTime.Now.Year.ToString() + " " + TimeStampSplit[2];
@@ -544,7 +549,7 @@ namespace VelreVel
                                                     if ((leItem1.TimeStamp.IndexOf(":") > 0))
                                                     {
                                                         TimeStampSplit = leItem1.TimeStamp.Split(' ');
-                                                        if (TimeStampSplit.Length >= 2)
+                                                        if (TimeStampSplit.Length >= 3)
                                                         {
                                                             strTimeStamp = TimeStampSplit[0] + " " + TimeStampSplit[1] + " " +
                                                                 System.DateTime.Now.Year.ToString() + " " + TimeStampSplit[2];
